@@ -202,7 +202,7 @@ namespace TalleDex {
                     // A solid block uses the height of its box's top middle; air or no block
                     // counts as a full block, h + 1.
                     yTop = h + (b != null && b.Id != 0 ? b.TopMiddlePos.Y : 1);
-                    if (b != null && b.Id != 0) kind = SurfaceMap.KindOf(b);
+                    if (b != null && b.Id != 0) kind = KindOf(b);
                 }
                 if (kind == SurfaceMap.KindSnow) snowNext++;
                 // Height is kept in eighths of a block and clamped to 1..65535 so it fits 16 bits

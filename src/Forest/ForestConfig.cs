@@ -4,7 +4,6 @@
 using System;
 using HarmonyLib;
 using Newtonsoft.Json;
-using Vintagestory.API;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Client;

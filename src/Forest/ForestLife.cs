@@ -40,7 +40,7 @@ namespace TalleDex.Forest
         public override void StartClientSide(ICoreClientAPI api)
         {
             Config = ModConfigFile.Load<ForestLifeConfig>(api, "talledex-forestlife.json");
-            var weather = api.ModLoader.GetModSystem<TalleDex.Render.WeatherMod>(true);
+            var weather = api.ModLoader.GetModSystem<TalleDex.WeatherMod>(true);
             if (weather == null || weather.Sky == null || weather.Map == null)
             {
                 api.Logger.Warning("[talledex] живность леса: нет погоды у камеры — выключена");

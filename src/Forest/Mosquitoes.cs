@@ -9,7 +9,6 @@
  */
 using System;
 using System.Collections.Generic;
-using OpenTK.Mathematics;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;

@@ -16,6 +16,9 @@ using Vintagestory.API.MathTools;
 
 namespace TalleDex.Render
 {
+    /// <summary>Поиск места посадки для стаи.</summary>
+    public delegate bool PerchFinder(BirdFlock f, double cx, double cz, double rad, bool ground);
+
     // Which flocks are up is not decided by chance. Every occurrence is a function of the synced clock,
     // the coordinates of a coarse cell and the world seed (see BirdSchedule):
     //
@@ -319,7 +322,7 @@ namespace TalleDex.Render
                     f.Radius = 18 + (float)r.NextDouble() * 12;
                     f.Count = 5 + r.Next(12);
                     f.Life = 200 + r.NextDouble() * 220;
-                    f.VX = (float)(r.NextDouble() - 0.5) * 1.0; f.VZ = (float)(r.NextDouble() - 0.5) * 1.0;
+                    f.VX = (float)((r.NextDouble() - 0.5) * 1.0); f.VZ = (float)((r.NextDouble() - 0.5) * 1.0);
                     break;
                 }
                 case BirdKind.Hawk:

@@ -22,7 +22,8 @@ namespace TalleDex.Render
         public const int GooseCalls   = 10;  // goose1..10.ogg
         public const int GullCalls    = 10;  // gull1..10.ogg
         static readonly AssetLocation[] crow = new AssetLocation[CrowCalls], buzzard = new AssetLocation[BuzzardCalls],
-            goose = new AssetLocation[GooseCalls], gull = new AssetLocation[GullCalls], starlings = new AssetLocation("talledex", "sounds/birds/starlings.ogg");
+            goose = new AssetLocation[GooseCalls], gull = new AssetLocation[GullCalls];
+        static readonly AssetLocation starlings = new AssetLocation("talledex", "sounds/birds/starlings.ogg");
         static BirdVoices()
         {
             for (int i = 0; i < CrowCalls; i++) crow[i] = new AssetLocation("talledex", "sounds/birds/crow" + (i + 1) + ".ogg");
