@@ -12,7 +12,7 @@ using Vintagestory.API.MathTools;
 
 namespace StandIn
 {
-    public class Sound : ILoadedSound
+    public partial class Sound : ILoadedSound
     {
         readonly Sounds owner;
         public readonly SoundParams Params;
@@ -68,7 +68,7 @@ namespace StandIn
         }
     }
 
-    public class Sounds
+    public partial class Sounds
     {
         readonly Game game;
         public readonly List<Sound> All = new();
@@ -110,14 +110,14 @@ namespace StandIn
         }
     }
 
-    public class GuiApi : IGuiAPI
+    public partial class GuiApi : IGuiAPI
     {
         public List<GuiDialog> LoadedGuis { get; } = new();
         public GuiComposer CreateCompo(string dialogName, ElementBounds bounds) => new GuiComposer(dialogName);
         public GuiDialog Opened => LoadedGuis.Find(d => d.IsOpened());
     }
 
-    public class InputApi : IInputAPI
+    public partial class InputApi : IInputAPI
     {
         public class HotKey { public string Code, Name; public GlKeys Key; public bool Alt, Ctrl, Shift; public ActionConsumable<KeyCombination> Handler; }
         public readonly Dictionary<string, HotKey> HotKeys = new();

@@ -11,7 +11,7 @@ using Vintagestory.API.Server;
 
 namespace StandIn
 {
-    public class BlockAccessor : IWorldGenBlockAccessor
+    public partial class BlockAccessor : IWorldGenBlockAccessor
     {
         readonly WorldData world;
         readonly SideApi side;

@@ -11,7 +11,7 @@ using Vintagestory.GameContent;
 
 namespace StandIn
 {
-    public class Calendar : IClientGameCalendar
+    public partial class Calendar : IClientGameCalendar
     {
         public int DaysPerMonth = 9;
         public double TotalHoursValue;
@@ -64,7 +64,7 @@ namespace StandIn
     }
 
     /// <summary>What /weather sets: precipitation 0..1, its type (auto picks by temperature), temperature, wind, lightning.</summary>
-    public class Weather
+    public partial class Weather
     {
         public float Precip;
         public EnumPrecipitationType Type = EnumPrecipitationType.Auto;
@@ -76,7 +76,7 @@ namespace StandIn
             Type != EnumPrecipitationType.Auto ? Type : temperature < snowThreshold - 3f ? EnumPrecipitationType.Snow : EnumPrecipitationType.Rain;
     }
 
-    public class Ambient : IAmbientManager
+    public partial class Ambient : IAmbientManager
     {
         public Vec3f BlendedAmbientColor { get; } = new Vec3f(0.5f, 0.55f, 0.6f);
         public float BlendedFlatFogDensity { get; set; }

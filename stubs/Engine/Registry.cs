@@ -19,7 +19,7 @@ using Vintagestory.API.Util;
 
 namespace StandIn
 {
-    public class Registry
+    public partial class Registry
     {
         public readonly List<Block> Blocks = new();
         public readonly List<Item> Items = new();

@@ -46,7 +46,7 @@ namespace StandIn
         public string Code { get; set; }
     }
 
-    public class ShaderProgram : IShaderProgram
+    public partial class ShaderProgram : IShaderProgram
     {
         readonly ClientApi capi;
         public string Name;
@@ -108,7 +108,7 @@ namespace StandIn
         public void Uniforms4(string uniformName, int count, float[] values) => Set(uniformName, "vec4[" + count + "]");
     }
 
-    public class ShaderApi : IShaderAPI
+    public partial class ShaderApi : IShaderAPI
     {
         readonly ClientApi capi;
         public readonly Dictionary<string, ShaderProgram> Programs = new();
@@ -129,7 +129,7 @@ namespace StandIn
         }
     }
 
-    public class RenderApi : IRenderAPI
+    public partial class RenderApi : IRenderAPI
     {
         readonly ClientApi capi;
         public ShaderProgram CurrentProgram;
@@ -228,7 +228,7 @@ namespace StandIn
     }
 
     /// <summary>The game's particle manager: counts spawns by the properties object handed in.</summary>
-    public class Particles : IAsyncParticleManager
+    public partial class Particles : IAsyncParticleManager
     {
         public readonly Dictionary<IParticlePropertiesProvider, int> Spawns = new();
         public int Total;

@@ -16,7 +16,7 @@ using Vintagestory.API.Server;
 
 namespace StandIn
 {
-    public class WorldManager : IWorldManagerAPI
+    public partial class WorldManager : IWorldManagerAPI
     {
         readonly Game game;
         public WorldManager(Game game) { this.game = game; }
@@ -27,7 +27,7 @@ namespace StandIn
         public IServerMapChunk GetMapChunk(int chunkX, int chunkZ) => game.World.GetMapChunk(chunkX, chunkZ);
     }
 
-    public class SaveGame : ISaveGame
+    public partial class SaveGame : ISaveGame
     {
         readonly string path;
         readonly JObject data;
@@ -66,7 +66,7 @@ namespace StandIn
         public EnumGameMode CurrentGameMode { get; set; } = EnumGameMode.Survival;
     }
 
-    public class Player : IServerPlayer, IClientPlayer
+    public partial class Player : IServerPlayer, IClientPlayer
     {
         readonly Game game;
         public readonly HashSet<string> Privileges = new() { Privilege.chat, Privilege.controlserver };

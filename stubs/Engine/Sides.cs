@@ -100,7 +100,7 @@ namespace StandIn
 
     // ---------------- events ----------------
 
-    public class EventApi : IEventAPI
+    public partial class EventApi : IEventAPI
     {
         class Listener { public long Id; public Action<float> Action; public int Interval; public double Next; }
 
@@ -151,7 +151,7 @@ namespace StandIn
         }
     }
 
-    public class ServerEventApi : EventApi, IServerEventAPI
+    public partial class ServerEventApi : EventApi, IServerEventAPI
     {
         public ServerEventApi(SideApi side) : base(side) { }
         public event ChunkColumnLoadedDelegate ChunkColumnLoaded;
@@ -185,7 +185,7 @@ namespace StandIn
         }
     }
 
-    public class ClientEventApi : EventApi, IClientEventAPI
+    public partial class ClientEventApi : EventApi, IClientEventAPI
     {
         public ClientEventApi(SideApi side) : base(side) { }
         public event ActionBoolReturn ReloadShader;
@@ -252,7 +252,7 @@ namespace StandIn
 
     // ---------------- the sides ----------------
 
-    public abstract class SideApi : ICoreAPI
+    public abstract partial class SideApi : ICoreAPI
     {
         public readonly Game Game;
         public readonly Registry Registry = new();
@@ -305,7 +305,7 @@ namespace StandIn
         public void RegisterBlockClass(string className, Type blockType) => Registry.BlockClasses[className] = blockType;
     }
 
-    public class ServerApi : SideApi, ICoreServerAPI
+    public partial class ServerApi : SideApi, ICoreServerAPI
     {
         readonly ServerEventApi events;
         readonly ServerWorld world;
@@ -362,7 +362,7 @@ namespace StandIn
         public IShaderAPI Shader => ShaderApi;
     }
 
-    public abstract class SideWorld : IWorldAccessor
+    public abstract partial class SideWorld : IWorldAccessor
     {
         protected readonly SideApi side;
         readonly BlockAccessor ba;
@@ -393,13 +393,13 @@ namespace StandIn
         }
     }
 
-    public class ServerWorld : SideWorld, IServerWorldAccessor
+    public partial class ServerWorld : SideWorld, IServerWorldAccessor
     {
         public ServerWorld(SideApi side) : base(side) { }
         public ConcurrentDictionary<long, Entity> LoadedEntities => side.Game.World.Entities;
     }
 
-    public class ClientWorld : SideWorld, IClientWorldAccessor
+    public partial class ClientWorld : SideWorld, IClientWorldAccessor
     {
         public ClientWorld(SideApi side) : base(side) { }
         public IClientGameCalendar Calendar => side.Game.Calendar;

@@ -16,13 +16,13 @@ using Vintagestory.API.Server;
 
 namespace StandIn
 {
-    public class MapRegion : IMapRegion
+    public partial class MapRegion : IMapRegion
     {
         public IntDataMap2D ClimateMap { get; set; }
         public IntDataMap2D ForestMap { get; set; }
     }
 
-    public class MapChunk : IServerMapChunk
+    public partial class MapChunk : IServerMapChunk
     {
         public readonly int X, Z;
         public readonly Dictionary<string, byte[]> ModData = new();
@@ -45,7 +45,7 @@ namespace StandIn
         public IMapChunk MapChunk { get; }
     }
 
-    public class WorldData
+    public partial class WorldData
     {
         public readonly Game Game;
         public readonly int ChunksX, ChunksZ, MapSizeY, SeaLevel, Seed;

@@ -13,7 +13,7 @@ namespace Vintagestory.GameContent
 {
     public class BlockWithGrassOverlay : Block { }
 
-    public class BlockSoil : BlockWithGrassOverlay
+    public partial class BlockSoil : BlockWithGrassOverlay
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override bool ShouldReceiveServerGameTicks(IWorldAccessor world, BlockPos pos, Random offThreadRandom, out object extra)
@@ -28,7 +28,7 @@ namespace Vintagestory.GameContent
 
     public class BlockLayered : Block { }
 
-    public class BlockSnowLayer : BlockLayered
+    public partial class BlockSnowLayer : BlockLayered
     {
         public override void OnLoaded(ICoreAPI api)
         {
@@ -53,7 +53,7 @@ namespace Vintagestory.GameContent
         }
     }
 
-    public class BlockForestFloor : Block
+    public partial class BlockForestFloor : Block
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override bool ShouldReceiveServerGameTicks(IWorldAccessor world, BlockPos pos, Random offThreadRandom, out object extra)

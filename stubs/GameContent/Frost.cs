@@ -10,7 +10,7 @@ using Vintagestory.API.Client;
 
 namespace Vintagestory.API.Client
 {
-    public class FreezingPerceptionEffect : PerceptionEffect
+    public partial class FreezingPerceptionEffect : PerceptionEffect
     {
         public FreezingPerceptionEffect(ICoreClientAPI capi) : base(capi) { }
 
@@ -29,7 +29,7 @@ namespace Vintagestory.GameContent
 {
     public delegate float OnGetFrostAlpha();
 
-    public class EntityShapeRenderer : EntityRenderer
+    public partial class EntityShapeRenderer : EntityRenderer
     {
         public float frostAlpha;
         public float targetFrostAlpha;

@@ -52,7 +52,7 @@ namespace Vintagestory.GameContent
     }
 
     /// <summary>The client's weather: climate at the player, blended precipitation type, wetness, lightning.</summary>
-    public class WeatherSystemClient : WeatherSystemBase, IRenderer
+    public partial class WeatherSystemClient : WeatherSystemBase, IRenderer
     {
         public ClimateCondition clientClimateCond;
         public static float CurrentEnvironmentWetness4h;
@@ -111,7 +111,7 @@ namespace Vintagestory.GameContent
     }
 
     /// <summary>The game's precipitation particles; the stand-in calls the spawner for the falling type every frame.</summary>
-    public class WeatherSimulationParticles
+    public partial class WeatherSimulationParticles
     {
         public static WeatherParticleProps hailParticle = new WeatherParticleProps
         {
