@@ -105,7 +105,7 @@ namespace StandIn
         public void Uniform(string uniformName, float valueX, float valueY, float valueZ, float valueW) => Set(uniformName, $"({F(valueX)}, {F(valueY)}, {F(valueZ)}, {F(valueW)})");
         public void Uniform(string uniformName, int value) => Set(uniformName, value.ToString(CultureInfo.InvariantCulture));
         public void UniformMatrix(string uniformName, float[] matrix) => Set(uniformName, "mat[" + matrix?.Length + "]");
-        public void Uniforms4(string uniformName, int count, float[] values) => Set(uniformName, "vec4[" + count + "]");
+        public void Uniforms4(string uniformName, int count, float[] values) { Arrays[uniformName] = values.Take(count * 4).ToArray(); Set(uniformName, "vec4[" + count + "]"); }
     }
 
     public partial class ShaderApi : IShaderAPI
