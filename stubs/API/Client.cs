@@ -258,7 +258,7 @@ namespace Vintagestory.API.Client
 
     public interface IClientWorldAccessor : IWorldAccessor
     {
-        IClientGameCalendar Calendar { get; }
+        new IClientGameCalendar Calendar { get; }
         IClientPlayer Player { get; }
         ILoadedSound LoadSound(SoundParams param);
     }

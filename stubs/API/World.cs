@@ -172,6 +172,7 @@ namespace Vintagestory.API.Common
         ICoreAPI Api { get; }
         IBlockAccessor BlockAccessor { get; }
         IList<Block> Blocks { get; }
+        IGameCalendar Calendar { get; }
         ILandClaimAPI Claims { get; }
         long ElapsedMilliseconds { get; }
         Random Rand { get; }
