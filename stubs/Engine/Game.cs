@@ -202,6 +202,7 @@ namespace StandIn
             Calendar.Advance(dt);
             long ms = (long)Math.Round(dt * 1000);
             Server.ElapsedMs += ms;
+            StepPlayer(dt);
             LHCore.LHBridge.CountDown(dt);
             Server.Events.Tick();
             RandomTicks();
