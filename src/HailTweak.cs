@@ -82,7 +82,7 @@ namespace TalleDex
                 // The same draw is stretched into a second value. For example, rv 0.5 gives 3.655
                 // mod 1 = 0.655, so after truncation the colour is RGB 231, 225, 237.
                 float rv2 = (float)(rv * 7.31 % 1.0);
-                particle.Color = ColorUtil.ToRgba(205 + (int)(40 * rv2), 212 + (int)(20 * rv2), 228 + (int)(14 * rv2), 255);
+                particle.Color = ColorUtil.ToRgba(255, 205 + (int)(40 * rv2), 212 + (int)(20 * rv2), 228 + (int)(14 * rv2));
 
                 particle.MinQuantity = 100 * plevel;
                 particle.AddQuantity = 25 * plevel;

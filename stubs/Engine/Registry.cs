@@ -109,6 +109,7 @@ namespace StandIn
                 b.CollisionBoxes = o["collisionbox"] is JObject cb
                     ? new[] { new Cuboidf((float?)cb["x1"] ?? 0, (float?)cb["y1"] ?? 0, (float?)cb["z1"] ?? 0, (float?)cb["x2"] ?? 1, (float?)cb["y2"] ?? 1, (float?)cb["z2"] ?? 1) }
                     : null;
+                if (b.CollisionBoxes != null) b.TopMiddlePos = new FastVec3f(0.5f, b.CollisionBoxes[0].Y2, 0.5f);
             }
             if (o["sidesolid"] is JObject ss)
             {

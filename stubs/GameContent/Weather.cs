@@ -81,15 +81,20 @@ namespace Vintagestory.GameContent
             var pos = pl.Pos.AsBlockPos;
             playerChunkLoaded = game.World.InMap(pos.X, pos.Z);
             clientClimateCond = game.World.Climate(pos);
-            BlendedWeatherData.BlendedPrecType = game.Weather.PrecType(clientClimateCond.Temperature, BlendedWeatherData.snowThresholdTemp);
+            // The blended type is what the weather says (Auto unless /weather type forces one); the
+            // particles and wetness resolve Auto by temperature.
+            BlendedWeatherData.BlendedPrecType = game.Weather.Type;
             // Wetness follows the rain over about four hours of game time.
-            float target = clientClimateCond.Rainfall > 0.05f && BlendedWeatherData.BlendedPrecType == EnumPrecipitationType.Rain ? clientClimateCond.Rainfall : 0f;
+            float target = clientClimateCond.Rainfall > 0.05f && FallingType == EnumPrecipitationType.Rain ? clientClimateCond.Rainfall : 0f;
             float hours = dt * game.Calendar.SpeedOfTime * game.Calendar.CalendarSpeedMul / 3600f;
             CurrentEnvironmentWetness4h = GameMath.Clamp(CurrentEnvironmentWetness4h + (target - CurrentEnvironmentWetness4h) * Math.Min(1f, hours / 4f), 0f, 1f);
             UpdateLightning(dt);
             WeatherSimulationSound.roomVolumePitchLoss = game.World.RoomLoss(pl);
             simParticles.Tick(dt);
         }
+
+        /// <summary>What falls now: the blended type, with Auto resolved by temperature.</summary>
+        public EnumPrecipitationType FallingType => capi.Game.Weather.PrecType(clientClimateCond.Temperature, BlendedWeatherData.snowThresholdTemp);
 
         void UpdateLightning(float dt)
         {
@@ -144,7 +149,7 @@ namespace Vintagestory.GameContent
             var wind = capi.Game.World.Wind(ent.Pos.AsBlockPos);
             windSpeed.Set((float)wind.X, (float)wind.Y, (float)wind.Z);
             var mgr = capi.Game.Particles;
-            switch (ws.BlendedWeatherData.BlendedPrecType)
+            switch (ws.FallingType)
             {
                 case EnumPrecipitationType.Rain: SpawnRainParticles(mgr, ws.BlendedWeatherData, cond, ent.Pos, cond.Rainfall, 0); break;
                 case EnumPrecipitationType.Snow: SpawnSnowParticles(mgr, ws.BlendedWeatherData, cond, ent.Pos, cond.Rainfall); break;
