@@ -252,7 +252,7 @@ namespace StandIn
         void Frame(float dt)
         {
             var e = Player.Entity;
-            e.CameraPos.Set(e.Pos.X, e.Pos.Y + e.LocalEyePos.Y, e.Pos.Z);
+            e.CameraPos.Set(e.Pos.X, e.Pos.Y, e.Pos.Z);
             var r = Client.RenderApi;
             r.BeginFrame();
             Client.Guard("frost effect", () => FrostEffect.OnBeforeGameRender(dt));

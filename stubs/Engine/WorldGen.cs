@@ -199,7 +199,7 @@ namespace StandIn
             double x = (double?)p?["x"] ?? World.SizeX / 2 + 0.5, z = (double?)p?["z"] ?? World.SizeZ / 2 + 0.5;
             double y = (double?)p?["y"] ?? World.RainHeight((int)Math.Floor(x), (int)Math.Floor(z)) + 1;
             e.Pos.SetPos(x, y, z);
-            e.CameraPos.Set(x, y + e.LocalEyePos.Y, z);
+            e.CameraPos.Set(x, y, z);
         }
     }
 }
