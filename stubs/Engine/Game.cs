@@ -76,7 +76,7 @@ namespace StandIn
             this.mods = mods;
             DataPath = dataPath;
             Directory.CreateDirectory(dataPath);
-            var roots = new List<string> { Path.Combine(Path.GetDirectoryName(typeof(Game).Assembly.Location), "assets") };
+            var roots = new List<string> { Path.Combine(Path.GetDirectoryName(typeof(Game).Assembly.Location), "standin", "assets") };
             foreach (var m in mods) roots.Add(Path.Combine(Path.GetDirectoryName(m.Location), "assets"));
             Assets = new Assets(roots.Distinct().ToArray());
             WorldFile = JObject.Parse(File.ReadAllText(worldFile));

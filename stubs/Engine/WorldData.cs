@@ -179,19 +179,20 @@ namespace StandIn
 
         /// <summary>
         /// The climate now at a position: the weather's temperature (set by /weather temp, else the
-        /// world file's), its precipitation, the world file's rainfall and forest.
+        /// world file's), its precipitation or a rain cell's there (Storms.cs), the world file's rainfall and forest.
         /// </summary>
         public ClimateCondition Climate(BlockPos pos)
         {
             var w = Game.Weather;
+            float rain = Math.Max(w.Precip, StormRain(pos.X, pos.Z));
             return new ClimateCondition
             {
                 Temperature = w.Temperature,
                 WorldGenTemperature = BaseTemperature,
-                Rainfall = w.Precip,
+                Rainfall = rain,
                 WorldgenRainfall = BaseRainfall,
                 ForestDensity = BaseForest,
-                RainCloudOverlay = w.Precip
+                RainCloudOverlay = rain
             };
         }
 

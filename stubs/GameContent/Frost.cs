@@ -2,8 +2,10 @@
  * Stand-in for the game's frost visuals: the freezing perception effect (Vintagestory.API.Client),
  * which the stand-in runs before every frame, and the entity shape renderer's frost fields
  * (Vintagestory.GameContent), the player's renderer. Both follow the player's
- * freezingEffectStrength as the game's own do; the mod patches or overrides them.
+ * freezingEffectStrength as the game's own do; the mod patches or overrides them. /freezing sets
+ * that strength.
  */
+using System;
 using System.Runtime.CompilerServices;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Client;
@@ -42,6 +44,25 @@ namespace Vintagestory.GameContent
         {
             targetFrostAlpha = getFrostAlpha != null ? getFrostAlpha() : entity.WatchedAttributes.GetFloat("freezingEffectStrength", 0);
             frostAlpha += (targetFrostAlpha - frostAlpha) * System.Math.Min(1f, dt * 2f);
+        }
+    }
+}
+
+namespace StandIn
+{
+    public partial class Game
+    {
+        /// <summary>/freezing &lt;0-1&gt;: the player's freezingEffectStrength, which the game's body warmth sets as the player freezes.</summary>
+        [GameCommand("/freezing")]
+        string CmdFreezing(string[] a)
+        {
+            var w = Player.Entity.WatchedAttributes;
+            if (a.Length > 0)
+            {
+                w.SetFloat("freezingEffectStrength", Math.Clamp(Num(a[0]), 0, 1));
+                w.MarkPathDirty("freezingEffectStrength");
+            }
+            return $"freezing {w.GetFloat("freezingEffectStrength"):0.00}";
         }
     }
 }
