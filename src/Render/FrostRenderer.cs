@@ -1,7 +1,8 @@
 /*
  * Draws a full-screen frost overlay whose strength follows the player's freezingEffectStrength
  * attribute. Every frame it eases frost toward that value, sets VanillaPatches.HideVanillaFrost,
- * and zeroes the frost fields on the player's EntityShapeRenderer while this effect is enabled.
+ * and zeroes the frost fields on the player's EntityShapeRenderer while this effect is enabled,
+ * giving the renderer its own frost source back when it is not.
  * When frost is visible it blits the scene's colour into a private RGBA16F texture (recreated when
  * the frame size changes), binds it as sceneTex, and draws one quad. It also passes a heartbeat
  * pulse whose rate slows as the frost deepens.
@@ -48,6 +49,8 @@ namespace TalleDex.Render {
 
         // Shared delegate that always reports no frost.
         private static readonly OnGetFrostAlpha NoFrost = () => 0f;
+        // The player renderer's own frost source, given back when the overlay is off.
+        private OnGetFrostAlpha ownFrost;
 
         public void OnRenderFrame(float dt, EnumRenderStage stage) {
             dt = Math.Min(dt, 0.25f);
@@ -61,9 +64,12 @@ namespace TalleDex.Render {
             VanillaPatches.HideVanillaFrost = mine;
             // Zero the frost on the player's own renderer so vanilla's doesn't show under ours.
             if (mine && player.Properties?.Client?.Renderer is EntityShapeRenderer ren) {
+                if (ren.getFrostAlpha != NoFrost) ownFrost = ren.getFrostAlpha;
                 ren.getFrostAlpha = NoFrost;
                 ren.targetFrostAlpha = 0f;
                 ren.frostAlpha = 0f;
+            } else if (player.Properties?.Client?.Renderer is EntityShapeRenderer own && own.getFrostAlpha == NoFrost) {
+                own.getFrostAlpha = ownFrost;
             }
 
             float target = GameMath.Clamp(player.WatchedAttributes.GetFloat("freezingEffectStrength", 0), 0, 1);
