@@ -19,14 +19,16 @@ namespace TalleDex.Tests
         [Fact]
         public void EveryShaderUnderAssetsCompiles()
         {
-            var files = Directory.GetFiles(Path.Combine(Root(), "assets"), "*.vsh", SearchOption.AllDirectories);
+            var files = Directory.GetFiles(Path.Combine(Root(), "assets"), "*.fsh", SearchOption.AllDirectories);
             var names = files.Select(Path.GetFileNameWithoutExtension).ToList();
             foreach (var n in new[] { "lhwrain", "lhwsnow", "lhwsplash", "lhwsheet", "lhwdrip", "lhwwet" }) Assert.Contains(n, names);
             var tmp = Directory.CreateTempSubdirectory("talledex-glsl").FullName;
-            foreach (var vsh in files)
+            foreach (var fsh in files)
             {
-                string n = Path.GetFileNameWithoutExtension(vsh), fsh = Path.ChangeExtension(vsh, ".fsh");
-                Assert.True(File.Exists(fsh), n + ".fsh is missing");
+                // A fragment shader that overrides one of the game's own (assets/game) links with the stand-in game's vertex shader.
+                string n = Path.GetFileNameWithoutExtension(fsh), vsh = Path.ChangeExtension(fsh, ".vsh");
+                if (!File.Exists(vsh)) vsh = Path.Combine(Root(), "stubs", Path.GetRelativePath(Root(), vsh));
+                Assert.True(File.Exists(vsh), n + ".vsh is missing");
                 // glslangValidator tells the stage by the extension; -l links the two, so their in/out must match.
                 File.Copy(vsh, Path.Combine(tmp, n + ".vert"), true);
                 File.Copy(fsh, Path.Combine(tmp, n + ".frag"), true);
