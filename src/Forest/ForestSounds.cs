@@ -89,6 +89,11 @@ namespace TalleDex.Forest
         /// </summary>
         private readonly Vec3f where = new Vec3f();
         /// <summary>
+        /// The nearest crown a cuckoo or owl sweep has found so far; copied to the voice only once
+        /// the sweep picks a new nest or perch.
+        /// </summary>
+        private readonly Vec3f best = new Vec3f();
+        /// <summary>
         /// forest is the eased share of surveyed spots that are forest; forestWait counts down to
         /// the next survey.
         /// </summary>
@@ -618,11 +623,12 @@ namespace TalleDex.Forest
                 float dist = Dist(where);
                 if (dist * dist >= d2) continue;
                 d2 = dist * dist; bestKey = key; bestH = ph; bestBorn = bo;
-                cuckooPos.Set(where.X, where.Y, where.Z);
+                best.Set(where.X, where.Y, where.Z);
             }
             // When no nest is found the key stays 0, which mutes Cuckoo.
             cuckooKey = bestKey;
             if (bestKey == 0) return;
+            cuckooPos.Set(best.X, best.Y, best.Z);
             cuckooH = bestH; cuckooBorn = bestBorn;
             // The nest makes 4 to 12 calls at a pitch of 0.95..1.05. Last is advanced past calls
             // already due, so a newly found nest does not burst out its backlog.
@@ -675,10 +681,11 @@ namespace TalleDex.Forest
                 float dist = Dist(where);
                 if (dist * dist >= d2) continue;
                 d2 = dist * dist; bestKey = key; bestH = ph; bestBorn = bo;
-                owlPos.Set(where.X, where.Y, where.Z);
+                best.Set(where.X, where.Y, where.Z);
             }
             owlKey = bestKey;
             if (bestKey == 0) return;
+            owlPos.Set(best.X, best.Y, best.Z);
             owlH = bestH; owlBorn = bestBorn;
             // The owl makes 1 to 3 calls, spaced by the 40..80 pause range passed to the schedule.
             owlCount = 1 + (int)(ForestSchedule.U(bestH, 4) * 3);

@@ -43,6 +43,11 @@ public class Mosquitoes: IRenderer, IDisposable
     /// seconds.
     /// </summary>
     float scanIn, pests, whineIn = 4f, activity, nearWater = 99f;
+    /// <summary>
+    /// Where the hum sounds: the nearest swarm, kept after the last swarm is gone so the hum fades
+    /// where it was.
+    /// </summary>
+    readonly Vec3f at = new();
 
     public double RenderOrder => 0.37;
     public int RenderRange => 9999;
@@ -206,7 +211,6 @@ public class Mosquitoes: IRenderer, IDisposable
 
     void Sounds(float dt, ForestLifeConfig cfg)
     {
-        var at = new Vec3f();
         float fv = 0;
         if (swarms.Count > 0)
         {
