@@ -832,7 +832,7 @@ namespace TalleDex.Forest
             if (what == "owl")
             {
                 if (!CrownSpot(15, 30, 2, owlPos)) return "нет листвы рядом";
-                owlPos2.Set(owlPos.X, owlPos.Y, owlPos.Z);   // like the natural roll: the call sounds where the hoot does
+                if (!CrownSpot(15, 30, 2, owlPos2)) owlPos2.Set(owlPos.X, owlPos.Y, owlPos.Z);   // like the natural roll: the answer from a second perch, else from the hoot's own
                 // The hoot plays at once with gain floored at 0.3, so it plays at 0.6 × 0.3 = 0.18
                 // whenever Gain is below 0.3.
                 Play(hoots[rnd.Next(OwlHoots)], owlPos, 1, 140, 12, 0.6f * Math.Max(0.3f, Gain()));

@@ -142,7 +142,7 @@ namespace StandIn
         {
             Entity.Died += OnDied;
             Save = new SaveGame(DataPath);
-            Server = new ServerApi(this) { ElapsedMs = 3_600_000 };
+            Server = new ServerApi(this) { ElapsedMs = (long)(StartUptime * 1000) };
             StartSide(Server, s => s.StartServerSide(Server));
             Server.ServerEvents.RaiseSaveGameLoaded();
             GenerateWorld();

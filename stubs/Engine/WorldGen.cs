@@ -160,6 +160,7 @@ namespace StandIn
             mc.CurrentPass = EnumWorldGenPass.Vegetation;
             if (WorldFile["trees"] is JArray trees)
                 foreach (JObject t in trees) PlaceTree(t, x0, z0);
+            foreach (var t in Groves()) PlaceTree(t, x0, z0);
 
             var req = new ColumnRequest { ChunkX = cx, ChunkZ = cz, Chunks = World.Column(cx, cz) };
             if (!OldColumns.Contains((cx, cz)))
