@@ -28,7 +28,7 @@ namespace TalleDex.Tests
 
         static string Line(TestGame t, int i) => t.Do(".lhforest").Split('\n')[i];
         static float Num(string line, string label) =>
-            float.Parse(Regex.Match(line, label + @" (\d+[.,]\d+)").Groups[1].Value.Replace(',', '.'), CultureInfo.InvariantCulture);
+            float.Parse(Regex.Match(line, label + @" (\d+(?:[.,]\d+)?)").Groups[1].Value.Replace(',', '.'), CultureInfo.InvariantCulture);
         static float[] V(string s) => s.Trim('(', ')').Split(", ").Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray();
         static List<Draw> Draws(TestGame t, string prog) => t.Game.Client.RenderApi.Frame.Where(d => d.Program == prog).ToList();
         static List<Sound> Heard(TestGame t, string part) => t.Game.Sounds.Report().Where(s => s.Name.Contains(part)).ToList();
@@ -187,6 +187,26 @@ namespace TalleDex.Tests
                 t.Do("/run 4");
                 var answer = Assert.Single(Heard(t, "forest/owlcall"), s => !Near(s.Position, 11.5, 17.5));
                 Assert.False(Near(answer.Position, hoot.Position.X, hoot.Position.Z, 0.1));
+            }
+        }
+
+        [Fact]
+        public void RunningCuckooAndOwlKeepTheirPerch()
+        {
+            // owls.json: 224 x 64 blocks of forest, where visit n of the cells (1, 0) and (0, 0) runs at
+            // once, from the crowns A and B; next to B, nearer and earlier in the sweep, the bird heard
+            // from A still calls from A
+            foreach (var (pl, n, a, b, hour, word) in new[] { (ForestSchedule.Owl, 1592L, (220, 17), (114, 29), 1, "неясыть"),
+                (ForestSchedule.Cuckoo, 9925L, (220, 19), (127, 40), 9, "кукушка") })
+            {
+                using var t = Start(Math.Max(Born(pl, 1, 0, n), Born(pl, 0, 0, n)) + 1, "owls.json");
+                t.Do($"/time set {hour}");
+                t.Do($"/tp {a.Item1 + 2.5} 51 {a.Item2 + 0.5}");
+                t.Do("/run 2");
+                Assert.InRange(Num(Line(t, 2), word + " в"), 0, 15);
+                t.Do($"/tp {b.Item1 + 2.5} 51 {b.Item2 + 0.5}");
+                t.Do("/run 2");
+                Assert.InRange(Num(Line(t, 2), word + " в"), 90, 110);
             }
         }
 
