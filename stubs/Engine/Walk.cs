@@ -51,11 +51,11 @@ namespace StandIn
         [GameCommand("/walk")]
         string CmdWalk(string[] a)
         {
-            if (a.Length < 2) return "Error: /walk <x> <z> [blocks/s] [sprint|sneak]";
+            float speed = a.Length > 2 && char.IsDigit(a[2][0]) ? Num(a[2]) : 4f;
+            if (a.Length < 2 || speed <= 0) return "Error: /walk <x> <z> [blocks/s] [sprint|sneak]";
             var e = Player.Entity;
             var p = e.Pos;
             double tx = Num(a[0]), tz = Num(a[1]);
-            float speed = a.Length > 2 && char.IsDigit(a[2][0]) ? Num(a[2]) : 4f;
             e.Controls.Sprint = a.Contains("sprint");
             e.Controls.Sneak = a.Contains("sneak");
             double walked = 0, time = 0;
