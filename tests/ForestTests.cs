@@ -50,7 +50,7 @@ namespace TalleDex.Tests
             Assert.Contains(draws, d => d.Uniforms["swarmPests"] == "1");
             Assert.Contains(Heard(t, "insects/mosquito"), s => Near(s.Position, Cam(t).X, Cam(t).Z, 0.7));
             // up to the nearest swarm: the looped hum plays on it
-            t.Do("/walk 22.5 78.5");
+            t.Do("/walkto 22.5 78.5");
             t.Do("/run 4");
             var c0 = V(Draws(t, "lhwmosq")[0].Uniforms["swarmCenter"]);
             var hum = Assert.Single(Heard(t, "insects/swarm"));
@@ -63,7 +63,7 @@ namespace TalleDex.Tests
         {
             using var t = Start();
             t.Do("/time set 20.5");
-            t.Do("/walk 22.5 78.5");
+            t.Do("/walkto 22.5 78.5");
             t.Do("/run 10");
             var hum = Assert.Single(Heard(t, "insects/swarm"));
             var at = hum.Position.Clone();
@@ -83,11 +83,11 @@ namespace TalleDex.Tests
             Assert.InRange(Act("/time set 13"), 0.1, 0.25);       // midday: the humidity floor alone
             Assert.True(Act("/time set 20.5", "/weather temp 8") < 0.03);
             Assert.True(Act("/weather temp 22", "/weather wind 1") < 0.03);
-            Assert.True(Act("/weather wind 0.1", "/walk 22.5 78.5") > 0.9);
+            Assert.True(Act("/weather wind 0.1", "/walkto 22.5 78.5") > 0.9);
             // pests: standing still 2.5 blocks from water, then on the move, then far from water
             float still = Num(Line(t, 0), "у головы");
             Assert.True(still > 0.8);
-            for (int i = 0; i < 4; i++) { t.Do("/walk 26.5 78.5 6"); t.Do("/walk 22.5 78.5 6"); }
+            for (int i = 0; i < 4; i++) { t.Do("/walkto 26.5 78.5 6"); t.Do("/walkto 22.5 78.5 6"); }
             Assert.True(Num(Line(t, 0), "у головы") < still * 0.5);
             Act("/tp 60.5 51 50.5");
             Assert.True(Num(Line(t, 0), "у головы") < 0.01);
@@ -107,7 +107,7 @@ namespace TalleDex.Tests
             Assert.InRange(Cam(t).Z + o[2], 31, 32);
             Assert.Contains(Heard(t, "birds/woodpecker-"), s => Near(s.Position, Cam(t).X + o[0], Cam(t).Z + o[2], 0.01));
             // the player comes close: it flies off
-            t.Do("/walk 20.5 30.5");
+            t.Do("/walkto 20.5 30.5");
             t.Do("/run 1");
             Assert.Equal("дятел: улетает", Line(t, 1));
             Assert.Equal("1", Assert.Single(Draws(t, "lhwpeck")).Uniforms["flying"]);
@@ -215,7 +215,7 @@ namespace TalleDex.Tests
         {
             using var t = Start();
             t.Do("/tp 0.5 51 2.5");
-            t.Do("/walk 94.5 2.5 10");
+            t.Do("/walkto 94.5 2.5 10");
             var twig = Assert.Single(Heard(t, "forest/twig"));
             Assert.Equal(EnumSoundType.Sound, twig.Params.SoundType);
             Assert.Equal(51.05, twig.Position.Y, 2);
@@ -226,12 +226,12 @@ namespace TalleDex.Tests
         {
             using var t = Start();
             t.Do("/tp 0.5 51 52.5");
-            t.Do("/walk 94.5 52.5 10");                       // open soil
+            t.Do("/walkto 94.5 52.5 10");                       // open soil
             t.Do("/tp 0.5 51 5.5");
-            t.Do("/walk 94.5 5.5 10 sneak");                  // forest floor, sneaking
+            t.Do("/walkto 94.5 5.5 10 sneak");                  // forest floor, sneaking
             Assert.Empty(Heard(t, "forest/twig"));
             t.Do("/tp 54.5 51 60.5");
-            for (int i = 0; i < 3; i++) t.Do($"/walk {(i % 2 == 0 ? 94.5 : 54.5)} 60.5 10");   // soil under the birches
+            for (int i = 0; i < 3; i++) t.Do($"/walkto {(i % 2 == 0 ? 94.5 : 54.5)} 60.5 10");   // soil under the birches
             Assert.Single(Heard(t, "forest/twig"));
         }
 

@@ -1,6 +1,6 @@
 /*
  * Stand-in game engine: the player's own movement and a few world-file extras the forest needs.
- * `/walk` walks the player on the ground to a point as time passes (steps up one block, falls,
+ * `/walkto` walks the player on the ground to a point as time passes (steps up one block, falls,
  * stops at a wall; OnGround, FeetInLiquid, Swimming and the sprint or sneak control follow), the
  * world file's `groves` plant trees on a grid, and its `uptime` is how long the server has been
  * running when the player joins (the server's elapsed clock, which the bird clock syncs to).
@@ -48,11 +48,11 @@ namespace StandIn
 
         bool Liquid(int x, int y, int z) => Server.World.BlockAccessor.GetBlock(new BlockPos(x, y, z, 0), BlockLayersAccess.Fluid)?.IsLiquid() == true;
 
-        [GameCommand("/walk")]
-        string CmdWalk(string[] a)
+        [GameCommand("/walkto")]
+        string CmdWalkTo(string[] a)
         {
             float speed = a.Length > 2 && char.IsDigit(a[2][0]) ? Num(a[2]) : 4f;
-            if (a.Length < 2 || speed <= 0) return "Error: /walk <x> <z> [blocks/s] [sprint|sneak]";
+            if (a.Length < 2 || speed <= 0) return "Error: /walkto <x> <z> [blocks/s] [sprint|sneak]";
             var e = Player.Entity;
             var p = e.Pos;
             double tx = Num(a[0]), tz = Num(a[1]);
