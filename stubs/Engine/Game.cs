@@ -142,12 +142,12 @@ namespace StandIn
         {
             Entity.Died += OnDied;
             Save = new SaveGame(DataPath);
-            Server = new ServerApi(this) { ElapsedMs = 3_600_000 };
+            Server = new ServerApi(this) { ElapsedMs = StartClock("server", 3_600_000) };
             StartSide(Server, s => s.StartServerSide(Server));
             Server.ServerEvents.RaiseSaveGameLoaded();
             GenerateWorld();
             PlacePlayer();
-            Client = new ClientApi(this) { ElapsedMs = 20_000 };
+            Client = new ClientApi(this) { ElapsedMs = StartClock("client", 20_000) };
             FrostEffect = new FreezingPerceptionEffect(Client);
             Player.Entity.Properties.Client.Renderer = new EntityShapeRenderer(Player.Entity, Client);
             StartSide(Client, s => s.StartClientSide(Client));
