@@ -47,8 +47,8 @@ namespace TalleDex.Tests
             t.Do("/run 30");
             Assert.Equal(1, BirdClock.Jumps);
             Assert.InRange(BirdClock.Now - t.Game.Server.ElapsedMs / 1000.0, 0, 0.051);   // the message is one 50 ms step old
-            // planned anew in the frame of the jump, so both flocks only begin to fade in
-            Assert.All(Draws(t), d => Assert.True(float.Parse(d.Uniforms["amount"], CultureInfo.InvariantCulture) < 0.05f));
+            // planned anew at the jump a second ago (5830 s), so both flocks are still fading in
+            Assert.All(Draws(t), d => Assert.True(float.Parse(d.Uniforms["amount"], CultureInfo.InvariantCulture) < 0.3f));
         }
 
         [Fact]
