@@ -1,3 +1,8 @@
+/*
+ * Birds through the stand-in game: the shared clock, scheduled flocks and their draws, voices,
+ * trial flocks, crows to carrion; then the schedule's hash and slots, carrion reachability and the
+ * clock's offset rule.
+ */
 using System;
 using System.Collections.Generic;
 using System.Globalization;
