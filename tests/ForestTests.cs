@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Newtonsoft.Json.Linq;
 using StandIn;
 using TalleDex.Forest;
 using Vintagestory.API.Common;
@@ -17,7 +18,7 @@ namespace TalleDex.Tests
     public class ForestTests
     {
         static TestGame Start(double uptime = 3600, string world = "forest.json", string data = null) =>
-            new TestGame(world, data, g => g.WorldFile["uptime"] = uptime);
+            new TestGame(world, data, g => g.WorldFile["clock"] = new JObject { ["server"] = uptime });
 
         /// <summary>When visit n of a plan's cell begins, on the server clock (world seed 4711).</summary>
         static double Born(in ForestPlan pl, int cx, int cz, long n)

@@ -2,8 +2,7 @@
  * Stand-in game engine: the player's own movement and a few world-file extras the forest needs.
  * `/walkto` walks the player on the ground to a point as time passes (steps up one block, falls,
  * stops at a wall; OnGround, FeetInLiquid, Swimming and the sprint or sneak control follow), the
- * world file's `groves` plant trees on a grid, and its `uptime` is how long the server has been
- * running when the player joins (the server's elapsed clock, which the bird clock syncs to).
+ * world file's `groves` plant trees on a grid.
  */
 using System;
 using System.Collections.Generic;
@@ -16,9 +15,6 @@ namespace StandIn
 {
     public partial class Game
     {
-        /// <summary>Seconds the server has been up when the game starts (world file `uptime`, default an hour).</summary>
-        double StartUptime => (double?)WorldFile["uptime"] ?? 3600;
-
         /// <summary>The world file's groves: a tree every `spacing` blocks from `from` to `to` (x, z), each like a `trees` entry.</summary>
         IEnumerable<JObject> Groves()
         {
