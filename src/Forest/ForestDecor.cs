@@ -242,7 +242,7 @@ namespace TalleDex.Forest
             {
                 int want = MossKit.SpillWanted(ba, p, out int wood);
                 sb.Append("\n  ковра нет; переход по соседям: "
-                    + (want == 0 ? "не нужен" : "s" + want) + ", земля годится: "
+                    + (want == 0 ? "не нужен" : (want >= 16 ? "x" : "s") + want) + ", земля годится: "
                     + MossKit.SpillGround(ba, p));
             }
             // These counters come from ForestGrowth and cover the time since the server started.

@@ -108,6 +108,7 @@ namespace StandIn
             var reg = (MapRegion)mc.MapRegion;
             reg.ForestMap ??= IntDataMap2D.Filled(16, (int)Math.Round(World.BaseForest * 255));
             reg.ClimateMap ??= IntDataMap2D.Filled(16, (Climate.DescaleTemperature(World.BaseTemperature) & 0xff) << 16 | ((int)Math.Round(World.BaseRainfall * 255) & 0xff) << 8);
+            ApplyAreas(reg, cx, cz);
             int x0 = cx * 32, z0 = cz * 32;
             mc.CurrentPass = EnumWorldGenPass.Terrain;
 
@@ -156,6 +157,7 @@ namespace StandIn
                             for (int z = Math.Max((int)a[2], z0); z <= Math.Min((int)c[2], z0 + 31); z++)
                                 World.SetId(x, y, z, b?.Id ?? 0, b == null ? BlockLayersAccess.Solid : Layer(b));
                 }
+            RaiseTerrain(mc, x0, z0);
 
             mc.CurrentPass = EnumWorldGenPass.Vegetation;
             if (WorldFile["trees"] is JArray trees)
