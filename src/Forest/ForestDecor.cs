@@ -848,7 +848,7 @@ namespace TalleDex.Forest
             return Velvet;
         }
 
-        private static float Hash(int x, int z, int k)
+        internal static float Hash(int x, int z, int k)
         {
             unchecked
             {

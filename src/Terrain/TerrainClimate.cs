@@ -92,21 +92,8 @@ public static class TerrainClimate
         float tx = fx - x0, tz = fz - z0;
         tx = tx * tx * (3f - 2f * tx);
         tz = tz * tz * (3f - 2f * tz);
-        float a = Hash(x0, z0, seed), b = Hash(x0 + 1, z0, seed);
-        float c = Hash(x0, z0 + 1, seed), d = Hash(x0 + 1, z0 + 1, seed);
+        float a = Forest.ForestDecor.Hash(x0, z0, seed), b = Forest.ForestDecor.Hash(x0 + 1, z0, seed);
+        float c = Forest.ForestDecor.Hash(x0, z0 + 1, seed), d = Forest.ForestDecor.Hash(x0 + 1, z0 + 1, seed);
         return GameMath.Lerp(GameMath.Lerp(a, b, tx), GameMath.Lerp(c, d, tx), tz);
-    }
-
-    private static float Hash(int x, int z, int seed)
-    {
-        unchecked
-        {
-            // The low 24 bits of a mixed integer become a float in [0, 1).
-            uint h = (uint)x * 73856093u ^ (uint)z * 19349663u ^ (uint)seed * 83492791u;
-            h = (h ^ (h >> 16)) * 0x7feb352du;
-            h = (h ^ (h >> 15)) * 0x846ca68bu;
-            h ^= h >> 16;
-            return (h & 0xffffff) / (float)0x1000000;
-        }
     }
 }

@@ -24,12 +24,8 @@ namespace StandIn
                 for (int i = 0; i < steps; i++)
                 {
                     Pump();
-                    Client.ElapsedMs += ms;
-                    Client.Events.Tick();
-                    Frame(Dt);
-                    Sounds.Tick();
+                    ClientStep(Dt, ms);
                 }
-                Pump();
             }
             else if (a.Length > 0) return "Error: /clock [stall <seconds>]";
             return string.Format(CultureInfo.InvariantCulture, "server {0:0.00} s, client {1:0.00} s", Server.ElapsedMs / 1000.0, Client.ElapsedMs / 1000.0);

@@ -207,6 +207,12 @@ namespace StandIn
             Server.Events.Tick();
             RandomTicks();
             Pump();
+            ClientStep(dt, ms);
+        }
+
+        /// <summary>The client's half of a step: its clock, tick listeners, one frame, the sounds.</summary>
+        void ClientStep(float dt, long ms)
+        {
             Client.ElapsedMs += ms;
             Client.Events.Tick();
             Frame(dt);
