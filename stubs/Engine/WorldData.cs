@@ -198,10 +198,10 @@ namespace StandIn
 
         public Vec3d Wind(BlockPos pos) => new Vec3d(Game.Weather.Wind, 0, Game.Weather.Wind * 0.25);
 
-        /// <summary>Sun light 1 under open sky, 0.3 under cover; block light from glowing blocks within 6 blocks.</summary>
+        /// <summary>Sun light (the day's light under open sky, 0.3 of it under cover); block light from glowing blocks within 6 blocks.</summary>
         public Vec4f Light(BlockPos pos)
         {
-            float sun = RainHeight(pos.X, pos.Z) <= pos.Y ? 1f : 0.3f;
+            float sun = (RainHeight(pos.X, pos.Z) <= pos.Y ? 1f : 0.3f) * Game.Calendar.GetDayLightStrength(pos.X, pos.Z);
             float lamp = 0f;
             var reg = Game.Server?.Registry;
             if (reg != null && reg.AnyGlowing)
