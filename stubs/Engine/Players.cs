@@ -31,9 +31,7 @@ namespace StandIn
             }
             var ba = Server.World.BlockAccessor;
             double x = e.Pos.X, y = e.Pos.Y, z = e.Pos.Z;
-            var below = new BlockPos((int)Math.Floor(x), (int)Math.Floor(y - 0.05), (int)Math.Floor(z), 0);
-            var boxes = ba.GetBlock(below, BlockLayersAccess.Solid).GetCollisionBoxes(ba, below);
-            e.OnGround = boxes != null && boxes.Length > 0 && Math.Abs(y - below.Y - boxes.Max(b => b.Y2)) < 0.05;
+            e.OnGround = Floor((int)Math.Floor(x), (int)Math.Floor(y - 0.05), (int)Math.Floor(z)) is double top && Math.Abs(y - top) < 0.05;
             e.FeetInLiquid = ba.GetBlock((int)Math.Floor(x), (int)Math.Floor(y), (int)Math.Floor(z)).IsLiquid();
             e.Swimming = ba.GetBlock((int)Math.Floor(x), (int)Math.Floor(y + 1.2), (int)Math.Floor(z)).IsLiquid();
         }

@@ -1,7 +1,7 @@
 /*
  * Stand-in game engine: the player's own movement and a few world-file extras the forest needs.
  * `/walkto` walks the player on the ground to a point as time passes (steps up one block, falls,
- * stops at a wall; OnGround, FeetInLiquid, Swimming and the sprint or sneak control follow), the
+ * stops at a wall; the sprint or sneak control follows, the ground state is the step's own), the
  * world file's `groves` plant trees on a grid.
  */
 using System;
@@ -42,8 +42,6 @@ namespace StandIn
             return boxes == null || boxes.Length == 0 ? null : y + boxes.Max(c => c.Y2);
         }
 
-        bool Liquid(int x, int y, int z) => Server.World.BlockAccessor.GetBlock(new BlockPos(x, y, z, 0), BlockLayersAccess.Fluid)?.IsLiquid() == true;
-
         [GameCommand("/walkto")]
         string CmdWalkTo(string[] a)
         {
@@ -77,9 +75,6 @@ namespace StandIn
                 for (int y = (int)Math.Floor(p.Y - 0.01); y >= 0; y--)
                     if (Floor(bx, y, bz) is double g && g <= p.Y + 0.01) { ground = g; break; }
                 p.Y = Math.Max(ground, p.Y - 10 * Dt);
-                e.OnGround = p.Y <= ground + 1e-6;
-                e.FeetInLiquid = Liquid(bx, (int)Math.Floor(p.Y), bz);
-                e.Swimming = e.FeetInLiquid && Liquid(bx, (int)Math.Floor(p.Y + 1), bz);
                 Step();
                 time += Dt;
             }
