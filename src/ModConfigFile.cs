@@ -1,9 +1,10 @@
 /*
  * Loads a mod config through the game API. If the file is missing, it tries the same name with the
- * lhweather- prefix, then falls back to defaults. The result is always written back under the
- * requested name.
+ * lhweather- prefix, then falls back to defaults. The result is written back under the requested
+ * name, except when a file is there but can't be read: it is left for the user to mend.
  */
 using System;
+using System.Collections.Generic;
 using Newtonsoft.Json;
 using Vintagestory.API.Common;
 using Vintagestory.API.Server;
@@ -13,6 +14,9 @@ namespace TalleDex
     /// <summary>Общие помощники: загрузка конфига с переносом из прежнего имени мода.</summary>
     public static class ModConfigFile
     {
+        /// <summary>Files that were there but could not be read; migrations leave them as they are too.</summary>
+        public static readonly HashSet<string> Unread = new();
+
         /// <summary>
         /// Читает конфиг; если его нет — берёт прежний lhweather-файл
         /// и сразу пересохраняет под новым именем.
@@ -20,6 +24,7 @@ namespace TalleDex
         public static T Load<T>(ICoreAPI api, string file) where T : class, new()
         {
             T cfg = null;
+            Unread.Remove(file);
             try
             {
                 cfg = api.LoadModConfig<T>(file);
@@ -32,9 +37,14 @@ namespace TalleDex
                     if (cfg != null) api.Logger.Notification("[talledex] настройки перенесены из {0} в {1}", old, file);
                 }
             }
-            catch (Exception ex) { api.Logger.Warning("[talledex] {0} не прочитался ({1}) — по умолчанию", file, ex.Message); }
-            // An unreadable or absent file yields a fresh default instance. Saving right away
-            // writes the file under the new name.
+            catch (Exception ex)
+            {
+                api.Logger.Warning("[talledex] {0} не прочитался ({1}) — по умолчанию", file, ex.Message);
+                Unread.Add(file);
+                return Activator.CreateInstance<T>();
+            }
+            // An absent file yields a fresh default instance. Saving right away writes the file
+            // under the new name.
             cfg ??= Activator.CreateInstance<T>();
             Save(api, cfg, file);
             return cfg;

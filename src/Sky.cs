@@ -133,6 +133,7 @@ public class Sky : IRenderer, IDisposable
         if (cond != null && ws!.playerChunkLoaded)
         {
             Temperature = cond.Temperature;
+            if (float.IsNaN(Temperature)) Temperature = 15;
             float fall = GameMath.Clamp(cond.Rainfall, 0f, 1f);
             // Очень высоко над морем осадки стихают.
             fall = Math.Max(0f, fall - (float)Math.Max(0d, (Cam.Y - capi.World.SeaLevel - 5000d) / 10000d));
@@ -204,7 +205,6 @@ public class Sky : IRenderer, IDisposable
         WindX += ((float)wind.X * windMul - WindX) * windEase;
         WindZ += ((float)wind.Z * windMul - WindZ) * windEase;
         Wetness = GameMath.Clamp(WeatherSystemClient.CurrentEnvironmentWetness4h, 0f, 1f);
-        if (float.IsNaN(Temperature)) Temperature = 15;
         HourOfDay = capi.World.Calendar.HourOfDay;
         Daylight = GameMath.Clamp(capi.World.Calendar.GetDayLightStrength(Cam.X, Cam.Z), 0f, 1f);
 
@@ -363,5 +363,6 @@ public class Sky : IRenderer, IDisposable
 
     public void Dispose()
     {
+        capi.Event.UnregisterRenderer(this, EnumRenderStage.Before);
     }
 }

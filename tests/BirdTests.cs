@@ -173,6 +173,9 @@ namespace TalleDex.Tests
             var list = t.Do(".talledex birdlist");
             Assert.Matches(@"^Птицы: Starlings ×\d+ в \d+ бл\. \(своя\), Geese ×\d+ в \d+ бл\. \(своя\), Hawk ×\d в \d+ бл\. \(своя\), Gulls ×\d+ в \d+ бл\. \(своя\), Crows ×\d+ в \d+ бл\. \(своя\)$", list);
             Assert.Equal(5, Draws(t).Count);
+            // The geese fade out over 10 s once their pass is over.
+            t.Do("/run 50");
+            Assert.DoesNotContain("Geese", t.Do(".talledex birdlist"));
             t.Do(".talledex birds");
             Assert.Equal("Error: Птицы выключены: .talledex birds — включить.", t.Do(".talledex birds crows"));
         }

@@ -189,12 +189,13 @@ namespace TalleDex.Tests
             Ba(t).SetDecor(carpet, P(23, 12, 25), BlockFacing.UP);
             t.Do("/setblock 21 12 25 air");
             // The forest floor beside it takes the carpet: both edges join, the open side gets a
-            // fringe, the bare ground beside gets a spill.
+            // fringe, the bare ground beside gets a spill, and diagonally a corner spill.
             Assert.True(TickUntil(t, 22, 12, 25, () => MossKit.IsCarpet(Decor(t, 22, 12, 25, BlockFacing.UP))));
             Assert.Equal("talledex:moss-emerald-e2", Decor(t, 22, 12, 25, BlockFacing.UP).Code.ToString());
             Assert.Equal("talledex:moss-emerald-e8", Decor(t, 23, 12, 25, BlockFacing.UP).Code.ToString());
             Assert.Equal("talledex:moss-emerald-fringe", Decor(t, 22, 12, 25, BlockFacing.WEST).Code.ToString());
             Assert.Equal("talledex:moss-emerald-s4", Decor(t, 22, 12, 24, BlockFacing.UP).Code.ToString());
+            Assert.Equal("talledex:moss-emerald-x16", Decor(t, 21, 12, 26, BlockFacing.UP).Code.ToString());
             // Soil beside a trunk, where the noise leaves no carpet: a patch on the log's face.
             Assert.True(TickUntil(t, 25, 12, 19, () => Decor(t, 26, 13, 19, BlockFacing.WEST) != null, 2000));
             Assert.EndsWith("-patch", Decor(t, 26, 13, 19, BlockFacing.WEST).Code.Path);
@@ -271,6 +272,19 @@ namespace TalleDex.Tests
             var saved = Newtonsoft.Json.JsonConvert.DeserializeObject<TerrainConfig>(t.Config("talledex-terrain.json"));
             Assert.Equal(2, saved.Version);
             Assert.Equal(after, saved.VeryHeavySnow);
+        }
+
+        [Fact]
+        public void AnUnreadableConfigIsLeftForTheUserAndDefaultsRun()
+        {
+            const string broken = "{ \"Version\": 1, \"VeryHeavySnow\": 0.9,";
+            using var t = Start(g =>
+            {
+                Directory.CreateDirectory(Path.Combine(g.DataPath, "ModConfig"));
+                File.WriteAllText(Path.Combine(g.DataPath, "ModConfig", "talledex-terrain.json"), broken);
+            });
+            Assert.Equal(0.55f, TerrainSystem.Config.VeryHeavySnow);
+            Assert.Equal(broken, t.Config("talledex-terrain.json"));
         }
     }
 }

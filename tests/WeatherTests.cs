@@ -242,6 +242,7 @@ namespace TalleDex.Tests
         [InlineData("auto", "5.2", "1", "1", 1f, 0f, 0f)]
         [InlineData("hail", "12", "2", "1", 1f, 0f, 1f)]
         [InlineData("rain", "12", "1", "0.02", 0f, 0f, 0f)]
+        [InlineData("auto", "NaN", "1", "1", 1f, 0f, 0f)]
         public void SkySplitsPrecipitationByTypeTemperatureAndDensity(string type, string temp, string density, string precip, float rain, float snow, float hail)
         {
             using var t = new TestGame("weather.json");

@@ -99,6 +99,8 @@ namespace TalleDex.Tests
         public void OldColumnsAreDecoratedOnePerTickOutOfSight()
         {
             using var t = Start();
+            // A sheet of water straight on old soil in 3,1: the block above the ground is looked at, so nothing grows there.
+            for (int x = 98; x <= 110; x++) for (int z = 34; z <= 44; z++) t.Do($"/setblock {x} 13 {z} game:water-still-7");
             Assert.Contains("в очереди 2", t.Do("/lhgen"));
             Assert.Equal(0, N(t, "talledex:", 3, 0) + N(t, "talledex:", 3, 1) + N(t, "talledex:", 3, 0, decor: true));
             t.Do("/run 1.6");
@@ -108,6 +110,7 @@ namespace TalleDex.Tests
             Assert.Contains("в очереди 0, украшено 2", t.Do("/lhgen"));
             Assert.True(N(t, "talledex:moss-", 3, 0, decor: true) > 0);
             Assert.True(Under(t, 3, 1) > 0);
+            Assert.Equal(0, new[] { "tina-", "waterplant-", "driftwood", "floatsticks" }.Sum(p => N(t, "talledex:" + p, 3, 1)));
         }
 
         [Fact]

@@ -463,6 +463,7 @@ namespace TalleDex.Ambience
             // OnRenderFrame from drawing.
             if (mesh != null) { capi.Render.DeleteMesh(mesh); mesh = null; }
             shader.Dispose();
+            capi.Event.UnregisterRenderer(this, EnumRenderStage.AfterOIT);
         }
     }
 

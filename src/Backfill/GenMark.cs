@@ -39,9 +39,9 @@ namespace TalleDex.Backfill
             // rainH holds one height per column, indexed z*32+x with chunk-local x and z; x0 and
             // z0 are the chunk's world origin.
             int top = rainH[z * 32 + x];
-            // Example: for y 70, a rain-map top of 71 or lower means nothing above, so the result
-            // is true.
-            if (top <= y + 1) return true;
+            // Example: for y 70, a rain-map top of 70 or lower means nothing above, so the result
+            // is true; a top of 71 is the block directly above, and is looked at.
+            if (top <= y) return true;
             Block top2 = ba.GetBlock(scratch.Set(x0 + x, top, z0 + z));
             if (top2 == null) return false;    // соседний чанк еще не сгенерирован — решит следующий проход
             if (top2.Id == 0)

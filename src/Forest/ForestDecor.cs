@@ -192,7 +192,7 @@ namespace TalleDex.Forest
             }
             // A file older than version 1 passes both steps in turn, so every older file ends at
             // version 2 and is saved once.
-            if (Config.Version < 2)
+            if (Config.Version < 2 && !ModConfigFile.Unread.Contains("talledex-forest.json"))
             {
                 if (Math.Abs(Config.Snags - 0.2f) < 0.0001f) Config.Snags = 0.03f;
                 Config.Version = 2;
@@ -384,6 +384,7 @@ namespace TalleDex.Forest
             if (forest < Config.MinForest) return;
 
             ushort[] terrain = mc.WorldGenTerrainHeightMap;
+            if (terrain == null || mc.RainHeightMap == null) return;
             int climate = SampleInt(reg.ClimateMap, cx, cz);
             // Climate is read once at the centre column's terrain height and used for the whole
             // chunk.
@@ -393,7 +394,6 @@ namespace TalleDex.Forest
             float temp = Vintagestory.API.Common.Climate.GetScaledAdjustedTemperatureFloat((climate >> 16) & 0xff, yMid - seaLevel);
             float rainfall = Vintagestory.API.Common.Climate.GetRainFall((climate >> 8) & 0xff, yMid) / 255f;
             if (temp > 30f) return;
-            if (terrain == null || mc.RainHeightMap == null) return;
 
             // Seeding with the world seed and chunk coordinates gives each column the same
             // sequence of rolls every time it is decorated.

@@ -138,7 +138,7 @@ namespace TalleDex.Forest
                 MossKit.Resolve(world);
                 if (MossKit.Ready)
                 {
-                    Looks++;
+                    System.Threading.Interlocked.Increment(ref Looks);
                     var upm = upScratch ?? (upScratch = new BlockPos(0));
                     upm.Set(pos.X, pos.Y + 1, pos.Z); upm.dimension = pos.dimension;
                     var up = world.BlockAccessor.GetBlock(upm);

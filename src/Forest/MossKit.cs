@@ -236,6 +236,12 @@ public static class MossKit
             Remask(ba, p);
             UpdateSpill(ba, p);
         }
+        // The diagonal neighbours' spills take this carpet as a corner.
+        for (int i = 0; i < 4; i++)
+        {
+            p.Set(ground.X + CornerDx[i], ground.Y, ground.Z + CornerDz[i]);
+            UpdateSpill(ba, p);
+        }
     }
 
     /// <summary>Recompute a neighbouring carpet's variant without rebuilding anything else.</summary>

@@ -623,7 +623,8 @@ namespace TalleDex.Render
         static void StepGeese(BirdFlock f, float dt, double age)
         {
             f.Shown = f.Count;
-            if (age > f.Life) f.Fade = Math.Max(0, f.Fade - dt / 10f);
+            // Past its life the fade falls over 10 s, after undoing Step's rise of dt/6.
+            if (age > f.Life) f.Fade = Math.Max(0, f.Fade - dt / 6f - dt / 10f);
             if (f.Fade <= 0 && age > f.Life) f.Done = true;
         }
 

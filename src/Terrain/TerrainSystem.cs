@@ -54,7 +54,7 @@ namespace TalleDex.Terrain
             // One-time migration: a file below version 2 has VeryHeavySnow changed from 0.75 to
             // 0.55 only if it still equals 0.75 (within 0.0001), so a value edited by hand is
             // kept; saving with Version 2 keeps this from running again.
-            if (Config.Version < 2)
+            if (Config.Version < 2 && !ModConfigFile.Unread.Contains("talledex-terrain.json"))
             {
                 if (Math.Abs(Config.VeryHeavySnow - 0.75f) < 0.0001f)
                     Config.VeryHeavySnow = 0.55f;

@@ -44,7 +44,7 @@ public class UndergrowthGen : ModSystem
     bool oldMode;
     /// <summary>
     /// Serializes OnColumn and DecorateOld, because both write the same scratch positions, random
-    /// state and per-chunk arrays.
+    /// state and per-chunk arrays; the test command's rows take it too.
     /// </summary>
     readonly object gate = new();
     readonly BlockPos wildPos = new(0);
@@ -748,6 +748,8 @@ public class UndergrowthGen : ModSystem
         int made = 0;
         // Uses the large size of each plant; a missing id skips its row.
         int[] ids = { dry[2], reed[2], lodged[2], fireweed[2], angelica[2], ostrich[2] };
+        // Spot and up are the decoration passes' scratch, so the rows are planted under their gate.
+        lock (gate)
         for (int row = 0; row < ids.Length; row++)
         {
             for (int side = -2; side <= 2; side++)
