@@ -257,17 +257,19 @@ namespace TalleDex.Tests
 
         // ---------------- config ----------------
 
+        /// <summary>Starts with talledex-terrain.json holding text.</summary>
+        static TestGame WithConfig(string text) => Start(g =>
+        {
+            Directory.CreateDirectory(Path.Combine(g.DataPath, "ModConfig"));
+            File.WriteAllText(Path.Combine(g.DataPath, "ModConfig", "talledex-terrain.json"), text);
+        });
+
         [Theory]
         [InlineData(0.75f, 0.55f)]
         [InlineData(0.7f, 0.7f)]
         public void AnOldConfigIsMigratedOnce(float before, float after)
         {
-            using var t = Start(g =>
-            {
-                Directory.CreateDirectory(Path.Combine(g.DataPath, "ModConfig"));
-                File.WriteAllText(Path.Combine(g.DataPath, "ModConfig", "talledex-terrain.json"),
-                    "{ \"Version\": 1, \"VeryHeavySnow\": " + before.ToString(System.Globalization.CultureInfo.InvariantCulture) + " }");
-            });
+            using var t = WithConfig("{ \"Version\": 1, \"VeryHeavySnow\": " + before.ToString(System.Globalization.CultureInfo.InvariantCulture) + " }");
             Assert.Equal(after, TerrainSystem.Config.VeryHeavySnow);
             var saved = Newtonsoft.Json.JsonConvert.DeserializeObject<TerrainConfig>(t.Config("talledex-terrain.json"));
             Assert.Equal(2, saved.Version);
@@ -278,11 +280,7 @@ namespace TalleDex.Tests
         public void AnUnreadableConfigIsLeftForTheUserAndDefaultsRun()
         {
             const string broken = "{ \"Version\": 1, \"VeryHeavySnow\": 0.9,";
-            using var t = Start(g =>
-            {
-                Directory.CreateDirectory(Path.Combine(g.DataPath, "ModConfig"));
-                File.WriteAllText(Path.Combine(g.DataPath, "ModConfig", "talledex-terrain.json"), broken);
-            });
+            using var t = WithConfig(broken);
             Assert.Equal(0.55f, TerrainSystem.Config.VeryHeavySnow);
             Assert.Equal(broken, t.Config("talledex-terrain.json"));
         }
