@@ -142,8 +142,7 @@ namespace TalleDex.Forest
         /// </summary>
         private readonly int[] carpetKind = new int[1024];
         /// <summary>
-        /// Packed trunk base positions: dx in bits 0–4, dz in bits 5–9, trunk y from bit 10 (the
-        /// KindCount shift).
+        /// Packed trunk base positions: dx in bits 0–4, dz in bits 5–9, trunk y from bit 10.
         /// </summary>
         private readonly List<int> trunks = new List<int>();
         /// <summary>
@@ -240,7 +239,7 @@ namespace TalleDex.Forest
             }
             else
             {
-                int want = MossKit.SpillWanted(ba, p, out int wood);
+                int want = MossKit.SpillWanted(ba, p, out int kind);
                 sb.Append("\n  ковра нет; переход по соседям: "
                     + (want == 0 ? "не нужен" : (want >= 16 ? "x" : "s") + want) + ", земля годится: "
                     + MossKit.SpillGround(ba, p));
@@ -295,8 +294,8 @@ namespace TalleDex.Forest
             }
             snagTrunk = Id("talledex:snag-trunk-up");
             snagTop = Id("talledex:snag-top-up");
-            string[] did = { "north", "east", "south", "west" };
-            for (int n = 0; n < 4; n++) snagBranch[n] = Id("talledex:snag-branch-" + did[n]);
+            string[] sides = { "north", "east", "south", "west" };
+            for (int n = 0; n < 4; n++) snagBranch[n] = Id("talledex:snag-branch-" + sides[n]);
             // Stump ids, lichen and branch ids are not counted as misses; each use checks for 0 or
             // null instead.
             stump = Id("game:rottenlog-stump");
@@ -420,7 +419,7 @@ namespace TalleDex.Forest
                     if (b.BlockMaterial != EnumBlockMaterial.Wood || b.Code == null) continue;
                     if (!b.Code.Path.StartsWith("log-grown-", StringComparison.Ordinal)) continue;
                     // Example: dx = 3, dz = 2, trunk y = 70 packs to 3 | 64 | 71680 = 71747.
-                    trunks.Add(dx | (dz << 5) | ((y + 1) << KindCount));
+                    trunks.Add(dx | (dz << 5) | ((y + 1) << 10));
                     string wood = WoodOf(b.Code.Path);
                     woodVotes[wood] = woodVotes.TryGetValue(wood, out int wc) ? wc + 1 : 1;
                     string exactWood = ExactWood(b.Code.Path);
@@ -428,12 +427,12 @@ namespace TalleDex.Forest
                         exactVotes[exactWood] = exactVotes.TryGetValue(exactWood, out int ec) ? ec + 1 : 1;
                 }
 
-            string wood2 = "oak";
+            string logWood = "oak";
             int best = 0;
             // Strict greater-than keeps the first wood reached on ties; with no trunks the
             // fallen-log wood stays "oak".
-            foreach (var kv in woodVotes) if (kv.Value > best) { best = kv.Value; wood2 = kv.Value > 0 ? kv.Key : wood2; }
-            string stumpWood = wood2;
+            foreach (var kv in woodVotes) if (kv.Value > best) { best = kv.Value; logWood = kv.Value > 0 ? kv.Key : logWood; }
+            string stumpWood = logWood;
             best = 0;
             // Only exact woods that have stump blocks can win; otherwise stumps use the reduced
             // fallen-log wood.
@@ -445,12 +444,12 @@ namespace TalleDex.Forest
             foreach (int t in trunks)
             {
                 if (rnd.NextFloat() > trunkMoss) continue;
-                int dx = t & 31, dz = (t >> 5) & 31, y = t >> KindCount;
+                int dx = t & 31, dz = (t >> 5) & 31, y = t >> 10;
                 // In the live world the ground under the trunk, at y - 1, must pass OldOk.
                 if (oldMode && !OldOk(dx, dz, y - 1)) continue;
                 // Every trunk in the same 4×4 block cell gets the same kind, with index 5
                 // favoured.
-                int kind = Pick(kindWeights, x0 + dx, z0 + dz, 5);
+                int kind = Pick(kindWeights, x0 + dx, z0 + dz, Golden);
                 for (int i = 0; i < 3; i++)
                 {
                     // Moss climbs up to three blocks; each higher block continues with chance 0.55
@@ -487,10 +486,10 @@ namespace TalleDex.Forest
                         // Where the rain height is more than 3 above the terrain, noise at or
                         // above floor is enough; elsewhere it must reach floor + 0.12, 0.56 in the
                         // example above.
-                        bool driedRiver = rainH[dz * 32 + dx] > y + 3;
+                        bool sheltered = rainH[dz * 32 + dx] > y + 3;
                         float n = Noise(x0 + dx, z0 + dz, 7f);
                         if (n < floor) continue;
-                        if (!driedRiver && n < floor + 0.12f) continue;
+                        if (!sheltered && n < floor + 0.12f) continue;
                         if (!OldOk(dx, dz, y)) continue;
                         pos.Set(x0 + dx, y, z0 + dz);
                         Block ground = ba.GetBlock(pos);
@@ -507,8 +506,8 @@ namespace TalleDex.Forest
                         if (above.BlockMaterial == EnumBlockMaterial.Snow
                             || ba.GetBlock(npos, BlockLayersAccess.Fluid).IsLiquid()
                             || above.SideSolid[BlockFacing.DOWN.Index]) continue;
-                        if (rock) TryDecor(moss[Pick(kindWeights, x0 + dx, z0 + dz, 5), 0], pos, BlockFacing.UP);
-                        else carpetKind[dz * 32 + dx] = Pick(kindWeights, x0 + dx, z0 + dz, 4);
+                        if (rock) TryDecor(moss[Pick(kindWeights, x0 + dx, z0 + dz, Golden), 0], pos, BlockFacing.UP);
+                        else carpetKind[dz * 32 + dx] = Pick(kindWeights, x0 + dx, z0 + dz, Sphagnum);
                     }
 
                 for (int dz = 0; dz < 32; dz++)
@@ -606,7 +605,7 @@ namespace TalleDex.Forest
             // Truncation makes small products zero. Example: forest 0.8, Deadfall 2 and a roll of
             // 0.5 give 0.8 × 2 × 1.0 = 1.6, so one attempt.
             int bursts = (int)(forest * Config.Deadfall * (0.5f + rnd.NextFloat()));
-            for (int i = 0; i < bursts; i++) PlaceDeadfall(x0, z0, terrain, wood2, kindWeights);
+            for (int i = 0; i < bursts; i++) PlaceDeadfall(x0, z0, terrain, logWood, kindWeights);
             // Two independent stump attempts per chunk, with chances 0.35 and 0.15 scaled by
             // forest density.
             if (rnd.NextFloat() < forest * 0.35f) PlaceStump(x0, z0, terrain, stumpWood, rainfall);
@@ -677,7 +676,7 @@ namespace TalleDex.Forest
 
             // One stump in five is the plain rotten stump; an exact-wood stump whose id is 0 also
             // falls back to it.
-            int wood2 = stump;
+            int stumpId = stump;
             if (rnd.NextFloat() > 0.2f)
             {
                 int wi = System.Math.Max(0, Array.IndexOf(StumpWoods, wood));
@@ -691,9 +690,9 @@ namespace TalleDex.Forest
                 float total = wRoots + wFungus + wMoss + wBroken;
                 r *= total;
                 int ki = r < wRoots ? 0 : r < wRoots + wFungus ? 1 : r < wRoots + wFungus + wMoss ? 2 : 3;
-                if (stumps[wi, ki] != 0) wood2 = stumps[wi, ki];
+                if (stumps[wi, ki] != 0) stumpId = stumps[wi, ki];
             }
-            if (wood2 != 0) ba.SetBlock(wood2, pos);
+            if (stumpId != 0) ba.SetBlock(stumpId, pos);
         }
 
         /// <summary>
@@ -729,7 +728,7 @@ namespace TalleDex.Forest
                     // with kind index 1 favoured; higher blocks get lichen at 0.12 per side when
                     // lichen exists.
                     if (i <= 2 && rnd.NextFloat() < (face == BlockFacing.NORTH ? 0.7f : 0.3f))
-                        TryDecor(moss[Pick(w, pos.X, pos.Z, 1), 0], pos, face);
+                        TryDecor(moss[Pick(w, pos.X, pos.Z, Velvet), 0], pos, face);
                     else if (i > 2 && lichen != null && rnd.NextFloat() < 0.12f)
                         TryDecor(lichen, pos, face);
                 }
@@ -756,7 +755,7 @@ namespace TalleDex.Forest
             if (!path.StartsWith("log-grown-", StringComparison.Ordinal)) return null;
             // Skips the ten characters of "log-grown-". Example: "log-grown-birch-ud" leaves
             // "birch-ud" and returns "birch"; text with no inner dash gives null.
-            string rest = path.Substring(KindCount);
+            string rest = path.Substring(10);
             int tag = rest.LastIndexOf('-');
             return tag > 0 ? rest.Substring(0, tag) : null;
         }
@@ -789,7 +788,7 @@ namespace TalleDex.Forest
         private static string WoodOf(string path)
         {
             // путь: log-grown-<порода>-..., порода сводится к одной из Woods
-            string rest = path.Length > KindCount ? path.Substring(KindCount) : "";
+            string rest = path.Length > 10 ? path.Substring(10) : "";
             // Takes the text up to the first dash and maps it by substring. Example:
             // "log-grown-baldcypress-ud" gives "baldcypress", which contains "cypress" and returns
             // "pine"; unknown woods give "oak".
@@ -870,7 +869,7 @@ namespace TalleDex.Forest
             float fx = wx / cell, fz = wz / cell;
             // Floor keeps cells correct for negative coordinates, where a plain cast would round
             // toward zero.
-            int x0 = (int)Math.Floor((double)fx), z0 = (int)Math.Floor((double)fz);
+            int x0 = (int)Math.Floor(fx), z0 = (int)Math.Floor(fz);
             float tx = fx - x0, tz = fz - z0;
             tx = tx * tx * (3f - 2f * tx);
             tz = tz * tz * (3f - 2f * tz);
