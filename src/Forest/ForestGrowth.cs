@@ -167,12 +167,12 @@ namespace TalleDex.Forest
                     // A nonzero result, together with its out value, selects a spill variant. The
                     // tick is issued only if that variant differs from the current spill and
                     // SpillGround allows it.
-                    int sk = MossKit.SpillWanted(world.BlockAccessor, pos, out int sm);
-                    if (sk != 0)
+                    int mask = MossKit.SpillWanted(world.BlockAccessor, pos, out int kind);
+                    if (mask != 0)
                     {
-                        var spt = MossKit.Spill(sm, sk);
-                        var spc = MossKit.TopSpill(world.BlockAccessor, pos);
-                        if (spt != null && (spc == null || spc.Id != spt.Id)
+                        var want = MossKit.Spill(kind, mask);
+                        var have = MossKit.TopSpill(world.BlockAccessor, pos);
+                        if (want != null && (have == null || have.Id != want.Id)
                             && MossKit.SpillGround(world.BlockAccessor, pos))
                             return new ForestGrowthTick { Spill = true, DecorAt = pos.Copy() };
                     }
@@ -190,22 +190,22 @@ namespace TalleDex.Forest
             // so there is no growth under open sky.
             if (ba.GetRainMapHeightAt(pos) <= pos.Y + 1) return null;
             var up0 = new BlockPos(pos.X, pos.Y + 1, pos.Z, pos.dimension);
-            var front = ba.GetBlock(up0);
-            if (front.SideSolid[BlockFacing.DOWN.Index] || front.BlockMaterial == EnumBlockMaterial.Snow) return null;
+            var above = ba.GetBlock(up0);
+            if (above.SideSolid[BlockFacing.DOWN.Index] || above.BlockMaterial == EnumBlockMaterial.Snow) return null;
             if (ba.GetBlock(up0, BlockLayersAccess.Fluid)?.Id > 0) return null;
             var probe = new BlockPos(pos.X, 0, pos.Z, pos.dimension);
-            bool boll = false;
+            bool canopy = false;
             // Scans 2 to 16 blocks up. Air is skipped, and logs do not block the scan. Any other
             // block with a solid bottom face ends the attempt before leaves are found.
-            for (int i = 2; i <= 16 && !boll; i++)
+            for (int i = 2; i <= 16 && !canopy; i++)
             {
                 probe.Y = pos.Y + i;
                 var b = ba.GetBlock(probe);
-                if (b.BlockMaterial == EnumBlockMaterial.Leaves) { boll = true; break; }
+                if (b.BlockMaterial == EnumBlockMaterial.Leaves) { canopy = true; break; }
                 if (b.Id == 0) continue;
                 if (b.SideSolid[BlockFacing.DOWN.Index] && !IsLog(b)) return null;
             }
-            if (!boll) return null;
+            if (!canopy) return null;
             // 85% moss, 15% windfall.
             return r.NextDouble() < 0.85 ? Moss(world, ba, pos, r) : Windfall(world, ba, pos, r);
         }
@@ -221,16 +221,16 @@ namespace TalleDex.Forest
                 at.Set(pos.X + f.Normali.X, pos.Y + 1, pos.Z + f.Normali.Z);
                 if (!IsLog(ba.GetBlock(at))) return null;
                 // The patch goes on the log face that points back toward this soil column.
-                var up = f.Opposite;
+                var face = f.Opposite;
                 if (MossKit.AnyMossDecor(ba, at)) return null;
                 // For example, humidity 0.5 gives p = 0.15, and a north-facing patch doubles that
                 // to 0.30.
                 double p = 0.15 * (0.5 + TerrainClimate.Humidity(world, pos))
-                           * (up == BlockFacing.NORTH ? 2.0 : 1.0);
+                           * (face == BlockFacing.NORTH ? 2.0 : 1.0);
                 if (r.NextDouble() > p) return null;
                 return new ForestGrowthTick
                 {
-                    Decor = moss[PickKind(world, pos), 0], DecorAt = at.Copy(), DecorFace = up
+                    Decor = moss[PickKind(world, pos), 0], DecorAt = at.Copy(), DecorFace = face
                 };
             }
             // Same remask rule as in Try.
@@ -391,8 +391,8 @@ namespace TalleDex.Forest
                 var f = t.DecorFace;
                 // This is the block one step out along the decor face, the space the mossed face
                 // looks onto; if its side facing back is solid, the face is covered.
-                var log = new BlockPos(p.X + f.Normali.X, p.Y + f.Normali.Y, p.Z + f.Normali.Z, p.dimension);
-                if (ba.GetBlock(log).SideSolid[f.Opposite.Index]) return;
+                var outside = new BlockPos(p.X + f.Normali.X, p.Y + f.Normali.Y, p.Z + f.Normali.Z, p.dimension);
+                if (ba.GetBlock(outside).SideSolid[f.Opposite.Index]) return;
                 ba.SetDecor(t.Decor, p, f);
                 return;
             }
