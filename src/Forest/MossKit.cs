@@ -271,13 +271,13 @@ public static class MossKit
             if (!ba.GetBlock(np).SideSolid[f.Opposite.Index] && !(ba.GetBlock(np, BlockLayersAccess.Fluid)?.Id > 0)) { ba.SetDecor(Fringe(kind), ground, f); continue; }
             // Raising np.Y one block checks the block diagonally above. The next loop pass resets
             // np through Set.
-            np.Y = ground.Y + 1; Block grew = ba.GetBlock(np), g = Climb(kind);
-            if (g != null && grew.Id != 0 && grew.SideSolid[f.Opposite.Index] && !IsMoss(grew))
+            np.Y = ground.Y + 1; Block upper = ba.GetBlock(np), wrap = Climb(kind);
+            if (wrap != null && upper.Id != 0 && upper.SideSolid[f.Opposite.Index] && !IsMoss(upper))
             {
-                EnumBlockMaterial m = grew.BlockMaterial;
+                EnumBlockMaterial m = upper.BlockMaterial;
                 // The wrap goes on the face of that upper block that points back toward the
                 // carpet's column.
-                if (m == EnumBlockMaterial.Stone || m == EnumBlockMaterial.Soil || m == EnumBlockMaterial.Gravel || m == EnumBlockMaterial.Wood) ba.SetDecor(g, np, f.Opposite);
+                if (m == EnumBlockMaterial.Stone || m == EnumBlockMaterial.Soil || m == EnumBlockMaterial.Gravel || m == EnumBlockMaterial.Wood) ba.SetDecor(wrap, np, f.Opposite);
             }
         }
     }
