@@ -151,9 +151,9 @@ namespace TalleDex.Forest
             // красная корона
             Box(m, -0.047f, -0.005f, 0.018f, 0.047f, 0.03f, 0.06f, Red);
             // ноги
-            Box(m, -0.03f, 0.03f, 0f, -0.018f, 0.045f, 0.025f, 3);
-            // Both legs use the literal colour index 3, the same value as Beak.
-            Box(m, 0.018f, 0.03f, 0f, 0.03f, 0.045f, 0.025f, 3);
+            Box(m, -0.03f, 0.03f, 0f, -0.018f, 0.045f, 0.025f, Beak);
+            // Both legs use the Beak colour.
+            Box(m, 0.018f, 0.03f, 0f, 0.03f, 0.045f, 0.025f, Beak);
             // голова
             Box(m, -0.034f, 0.15f, 0.03f, 0.034f, 0.215f, 0.098f, Black, White, White, true);
             Box(m, -0.036f, 0.163f, 0.045f, 0.036f, 0.172f, 0.09f, Black, -1, -1, true);
@@ -295,27 +295,27 @@ namespace TalleDex.Forest
             // before now.
             long n0 = (long)Math.Floor((now - Plan.Span) / Plan.Epoch), n1 = (long)Math.Floor(now / Plan.Epoch);
             // Search radius of 40 blocks, compared as a squared horizontal distance.
-            double best = 40.0 * 40.0;
-            long bk = 0;
-            ulong bh = 0;
-            double bs = 0;
-            WoodpeckerSpot bp = default(WoodpeckerSpot);
+            double bestD2 = 40.0 * 40.0;
+            long bestKey = 0;
+            ulong bestH = 0;
+            double bestStart = 0;
+            WoodpeckerSpot bestSpot = default(WoodpeckerSpot);
             for (int cx = c0; cx <= c1; cx++) {
                 for (int cz = r0; cz <= r1; cz++) {
                     for (long n = n0; n <= n1; n++) {
-                        double s;
-                        ulong ss;
-                        if (!ForestSchedule.Visit(seed, Plan, cx, cz, n, out s, out ss)) continue;
+                        double start;
+                        ulong hh;
+                        if (!ForestSchedule.Visit(seed, Plan, cx, cz, n, out start, out hh)) continue;
                         // A visit counts only from its start until 3 s before it ends, so the bird
                         // is never seated just to leave at once.
-                        if (now < s || now > s + Stay(ss) - 3) continue;
+                        if (now < start || now > start + Stay(hh) - 3) continue;
                         long k = ForestSchedule.Key(Plan, cx, cz, n);
                         if (gone.Contains(k)) continue;
                         WoodpeckerSpot sp;
                         if (!spots.TryGetValue(k, out sp)) {
                             // A false result means an unloaded chunk; nothing is cached, so the
                             // cell is retried on a later scan.
-                            if (!FindSpot(ss, cx, cz, out sp)) continue;
+                            if (!FindSpot(hh, cx, cz, out sp)) continue;
                             // The cache is cleared whole rather than trimmed, so later scans may
                             // search cells again.
                             if (spots.Count >= MaxSpots) spots.Clear();
@@ -326,19 +326,19 @@ namespace TalleDex.Forest
                         // ignored.
                         double ddx = sp.Tx + 0.5 - sky.Cam.X, ddz = sp.Tz + 0.5 - sky.Cam.Z;
                         double d = ddx * ddx + ddz * ddz;
-                        if (d < best) {
-                            best = d;
-                            bk = k;
-                            bh = ss;
-                            bs = s;
-                            bp = sp;
+                        if (d < bestD2) {
+                            bestD2 = d;
+                            bestKey = k;
+                            bestH = hh;
+                            bestStart = start;
+                            bestSpot = sp;
                         }
                     }
                 }
             }
-            // bk stays 0 when no visit qualifies.
-            if (bk == 0) return;
-            Sit(bk, bh, bs, bp, now);
+            // bestKey stays 0 when no visit qualifies.
+            if (bestKey == 0) return;
+            Sit(bestKey, bestH, bestStart, bestSpot, now);
             // игрок рядом — сразу улетает
             if (PlayerNear(5f)) Leave();
         }
@@ -509,7 +509,7 @@ namespace TalleDex.Forest
 
         void Knock()
         {
-            Play("sounds/birds/woodpecker-tap" + (1 + rnd.Next(6)) + ".ogg", 0.9f + (float)rnd.NextDouble() * 0.2f, 24f, 2f, 0.22f * Gain());
+            Play("sounds/birds/woodpecker-tap" + (1 + rnd.Next(Taps)) + ".ogg", 0.9f + (float)rnd.NextDouble() * 0.2f, 24f, 2f, 0.22f * Gain());
         }
 
         void Play(string path, float pitch, float range, float refDist, float vol)
@@ -605,40 +605,40 @@ namespace TalleDex.Forest
         bool TrunkAt(IBlockAccessor ba, int tx, int tz, int top, bool skipLog, double uh, int side0, double uy, out WoodpeckerSpot sp)
         {
             sp = default(WoodpeckerSpot);
-            int top2 = -1, wLo = -1;
-            bool snagw = false;
-            // Scans down at most 34 blocks from top to the first run of trunk blocks. top2 is the
+            int wHi = -1, wLo = -1;
+            bool anySnag = false;
+            // Scans down at most 34 blocks from top to the first run of trunk blocks. wHi is the
             // run's highest block and wLo its lowest, and the loop stops at the first non-trunk
             // block below the run.
             for (int y = top; y > top - 34; y--) {
-                bool ssk;
-                if (IsTrunk(ba.GetBlock(bpos.Set(tx, y, tz)), out ssk)) {
-                    if (top2 < 0) top2 = y;
+                bool isSnag;
+                if (IsTrunk(ba.GetBlock(bpos.Set(tx, y, tz)), out isSnag)) {
+                    if (wHi < 0) wHi = y;
                     wLo = y;
-                    snagw |= ssk;
-                } else if (top2 >= 0) {
+                    anySnag |= isSnag;
+                } else if (wHi >= 0) {
                     break;
                 }
             }
             // Needs a span of at least 3 (four blocks) and, when skipLog is set, at least one snag
             // block in the run.
-            if (top2 < 0 || top2 - wLo < 3 || (skipLog & !snagw)) return false;
-            // Example: wLo 60 and top2 66 give a span of 4, so the height is 60 + 2 + (int)(uh*4);
+            if (wHi < 0 || wHi - wLo < 3 || (skipLog & !anySnag)) return false;
+            // Example: wLo 60 and wHi 66 give a span of 4, so the height is 60 + 2 + (int)(uh*4);
             // with uh 0.5 that is 64.
-            int h = wLo + 2 + (int)(uh * Math.Max(1, Math.Min(5, top2 - wLo - 2)));
+            int perchY = wLo + 2 + (int)(uh * Math.Max(1, Math.Min(5, wHi - wLo - 2)));
             for (int i = 0; i < 4; i++) {
                 // Tries the four horizontal sides, starting at side0 and wrapping with & 3; the
                 // first side with air at that height is used.
                 var f = BlockFacing.HORIZONTALS[(side0 + i) & 3];
-                if (ba.GetBlock(bpos.Set(tx + f.Normali.X, h, tz + f.Normali.Z)).Id != 0) continue;
+                if (ba.GetBlock(bpos.Set(tx + f.Normali.X, perchY, tz + f.Normali.Z)).Id != 0) continue;
                 sp.Ok = true;
                 sp.Tx = tx;
                 sp.Tz = tz;
                 sp.Nx = f.Normali.X;
                 sp.Nz = f.Normali.Z;
-                sp.TrunkTop = top2;
+                sp.TrunkTop = wHi;
                 // By is a quarter block plus 0.4 times uy above the base of the block.
-                sp.By = h + 0.25 + uy * 0.4;
+                sp.By = perchY + 0.25 + uy * 0.4;
                 return true;
             }
             return false;
