@@ -202,9 +202,9 @@ namespace TalleDex.Forest
                 twigs[f] = new AssetLocation("talledex", "sounds/forest/twig" + (f + 1) + ".ogg");
             // A voice each, rather than one reused.
             for (int i = 0; i < MaxSingers; i++) singers[i] = new Singer();
-            // SaltCuckoo, 200, is passed as the listener interval in milliseconds, so Tick runs
-            // about five times a second; the id is kept for Dispose.
-            tickId = api.Event.RegisterGameTickListener(Tick, SaltCuckoo);
+            // An interval of 200 milliseconds, so Tick runs about five times a second; the id is
+            // kept for Dispose.
+            tickId = api.Event.RegisterGameTickListener(Tick, 200);
         }
 
         public void Dispose()
@@ -523,14 +523,14 @@ namespace TalleDex.Forest
             // its complement. At dusk in fully dense woods the thrush weighs 1.2 × 1 = 1.2 and the
             // wren 0.3 × 1 = 0.3. In winter only robin and tit keep any weight.
             int part = ForestSchedule.DayPart(hour);
-            float first = part == 0 ? 1 : 0, last = part == 2 ? 1 : 0, between = part == 1 ? 1 : 0;
+            float atDawn = part == 0 ? 1 : 0, atDusk = part == 2 ? 1 : 0, atDay = part == 1 ? 1 : 0;
             float dense = ForestLife.Smooth(0.35f, 0.7f, DenseAt(pos, h)), edge = 1 - dense;
             bool winter = season == EnumSeason.Winter;
             for (int i = 0; i < Songbirds.Length; i++)
             {
                 var s = Songbirds[i];
                 weights[i] = winter && !s.Winter ? 0
-                    : (s.Dawn * first + s.Day * between + s.Dusk * last) * (s.Dense * dense + s.Edge * edge);
+                    : (s.Dawn * atDawn + s.Day * atDay + s.Dusk * atDusk) * (s.Dense * dense + s.Edge * edge);
             }
             // The draw uses salt 5 of the voice's hash, so the visit alone fixes its species;
             // callers skip the visit on a negative result.
@@ -715,9 +715,9 @@ namespace TalleDex.Forest
             {
                 // An answer more than a second late, after a stall or a cold start, is dropped
                 // rather than played.
-                bool on_time = now - owlAnswerAt < 1;
+                bool onTime = now - owlAnswerAt < 1;
                 owlAnswerAt = -1;
-                if (on_time)
+                if (onTime)
                     Play(calls[(int)(ForestSchedule.U(owlH, 1100 + owlLast) * OwlCalls) % OwlCalls],
                         owlPos2, 0.95f + (float)ForestSchedule.U(owlH, 1200 + owlLast) * 0.1f, 120, 4, 0.45f * gain);
             }
