@@ -211,18 +211,18 @@ public class Mosquitoes: IRenderer, IDisposable
 
     void Sounds(float dt, ForestLifeConfig cfg)
     {
-        float fv = 0;
+        float humVol = 0;
         if (swarms.Count > 0)
         {
             MosquitoSwarm s = swarms[0];
             at.Set((float)s.X, (float)s.Y, (float)s.Z);
             float d = (float)Math.Sqrt(Dist2(s));
             // Hum volume fades out as the nearest swarm goes from 2 to 8 blocks away.
-            fv = activity * cfg.InsectVolume * 0.5f * (1 - ForestLife.Smooth(2, 8, d));
+            humVol = activity * cfg.InsectVolume * 0.5f * (1 - ForestLife.Smooth(2, 8, d));
         }
         // The hum is updated every frame, with a volume of 0 when no swarm exists, so it can fade
         // out.
-        hum.Update(fv, at, dt);
+        hum.Update(humVol, at, dt);
 
         if (pests < 0.15f) return;
         if ((whineIn -= dt) > 0) return;
