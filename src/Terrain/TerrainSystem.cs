@@ -165,9 +165,9 @@ namespace TalleDex.Terrain
             BlockPos pos, Random offThreadRandom, ref object extra, ref bool __result)
         {
             var t0 = TickStat.Start();
-            bool порядок = SoilShouldBody(__instance, world, pos, offThreadRandom, ref extra, ref __result);
+            bool runVanilla = SoilShouldBody(__instance, world, pos, offThreadRandom, ref extra, ref __result);
             SoilStat.Stop(t0);
-            return порядок;
+            return runVanilla;
         }
 
         static bool SoilShouldBody(Block __instance, IWorldAccessor world,
