@@ -102,15 +102,13 @@ public class BlockDrift : Block
     {
         if (table != null) return;
 
-        var states = new[] { "powder", "wet", "crust" };
-
         // Height index 0 is left unused, so heights 1 to 8 index directly.
-        var result = new Block[states.Length, 9];
-        for (int s = 0; s < states.Length; s++)
+        var result = new Block[States.Length, 9];
+        for (int s = 0; s < States.Length; s++)
         {
             for (int h = 1; h <= 8; h++)
             {
-                result[s, h] = world.GetBlock(new AssetLocation("talledex", $"drift-{states[s]}-{h}"));
+                result[s, h] = world.GetBlock(new AssetLocation("talledex", $"drift-{States[s]}-{h}"));
             }
         }
 
@@ -118,8 +116,7 @@ public class BlockDrift : Block
         // Only vanilla layers 1 to 7 are cached, and index 0 stays unused.
         for (int h = 1; h <= 7; h++)
         {
-            Block b = world.GetBlock(new AssetLocation("game", "snowlayer-" + h));
-            vanilla[h] = b;
+            vanilla[h] = world.GetBlock(new AssetLocation("game", "snowlayer-" + h));
         }
 
         // Assigned last, so that a set table means both arrays are filled.
@@ -275,17 +272,17 @@ public class BlockDrift : Block
         bool deeper = (above is BlockDrift) || above.Snow();
         bool open = ba.GetRainMapHeightAt(pos) <= pos.Y;
         // This block is the cap on top of a full drift.
-        bool buried = ba.GetBlock(Scratch.Set(pos.X, pos.Y - 1, pos.Z)) is BlockDrift;
+        bool isCap = ba.GetBlock(Scratch.Set(pos.X, pos.Y - 1, pos.Z)) is BlockDrift;
 
         if (!deeper && open && temp <= 0.5f && precip >= cfg.HeavySnow && cfg.DriftRate > 0f)
         {
             // Counted in eighths over both blocks; a second block only grows in very heavy snow.
-            int eighths = (buried ? 8 : 0) + Height;
+            int eighths = (isCap ? 8 : 0) + Height;
             // A cap, or a lower block already at 8, can only grow in the second block.
-            bool second = buried || Height == 8;
+            bool second = isCap || Height == 8;
             // A cap measures its slope from the block below, so both sides use the same 0..16
             // scale.
-            if (eighths < MaxHeight(pos) && (!second || precip >= cfg.VeryHeavySnow) && SlopeAllows(ba, pos, buried ? pos.Y - 1 : pos.Y, eighths))
+            if (eighths < MaxHeight(pos) && (!second || precip >= cfg.VeryHeavySnow) && SlopeAllows(ba, pos, isCap ? pos.Y - 1 : pos.Y, eighths))
             {
                 double chance = (0.15 + 0.6 * (precip - cfg.HeavySnow) / Math.Max(0.05, 1f - cfg.HeavySnow)) * cfg.DriftRate;
                 if (rnd.NextDouble() < chance)
@@ -301,7 +298,7 @@ public class BlockDrift : Block
                         return true;
                     }
                     // Full height reached: place a cap in the empty cell above.
-                    if (!buried && above.Id == 0)
+                    if (!isCap && above.Id == 0)
                     {
                         // To keeps the lower block unchanged; OnServerGameTick places Above and
                         // returns before To is used.
@@ -333,7 +330,7 @@ public class BlockDrift : Block
             double melt = GameMath.Clamp((temp - 0.5f) / 8f, 0f, 1f) * 0.5 + (exposed ? 0.2 * precip : 0);
             if (rnd.NextDouble() > melt) return false;
             // Loses one eighth; a height of 1 becomes air.
-            extra = new TerrainTick { To = Melted(world, Height - 1, buried) };
+            extra = new TerrainTick { To = Melted(world, Height - 1, isCap) };
             return true;
         }
 
