@@ -113,8 +113,8 @@ namespace TalleDex.Backfill
         /// </summary>
         bool Needs(IMapChunk mc)
         {
-            bool f = forest != null && forest.Ready && !GenMark.Has(mc, "talledex-gen-forest");
-            bool u = under != null && under.Ready && !GenMark.Has(mc, "talledex-gen-under");
+            bool f = forest != null && forest.Ready && !GenMark.Has(mc, GenMark.Forest);
+            bool u = under != null && under.Ready && !GenMark.Has(mc, GenMark.Under);
             return f || u;
         }
 
@@ -291,8 +291,8 @@ namespace TalleDex.Backfill
             try
             {
                 // Each generator re-checks its own mark, so only the missing part runs.
-                if (forest != null && forest.Ready && !GenMark.Has(mc, "talledex-gen-forest")) forest.DecorateOld(mc, cx, cz);
-                if (under != null && under.Ready && !GenMark.Has(mc, "talledex-gen-under")) under.DecorateOld(mc, cx, cz);
+                if (forest != null && forest.Ready && !GenMark.Has(mc, GenMark.Forest)) forest.DecorateOld(mc, cx, cz);
+                if (under != null && under.Ready && !GenMark.Has(mc, GenMark.Under)) under.DecorateOld(mc, cx, cz);
             }
             catch (Exception e)
             {
@@ -310,8 +310,8 @@ namespace TalleDex.Backfill
 
         void Mark(IMapChunk mc)
         {
-            if (forest != null && forest.Ready) GenMark.Set(mc, "talledex-gen-forest");
-            if (under != null && under.Ready) GenMark.Set(mc, "talledex-gen-under");
+            if (forest != null && forest.Ready) GenMark.Set(mc, GenMark.Forest);
+            if (under != null && under.Ready) GenMark.Set(mc, GenMark.Under);
         }
 
         // Если на поверхности колонны уже стоят наши блоки, она уже украшена.
