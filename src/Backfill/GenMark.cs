@@ -42,13 +42,13 @@ namespace TalleDex.Backfill
             // Example: for y 70, a rain-map top of 70 or lower means nothing above, so the result
             // is true; a top of 71 is the block directly above, and is looked at.
             if (top <= y) return true;
-            Block top2 = ba.GetBlock(scratch.Set(x0 + x, top, z0 + z));
-            if (top2 == null) return false;    // соседний чанк еще не сгенерирован — решит следующий проход
-            if (top2.Id == 0)
+            Block topBlock = ba.GetBlock(scratch.Set(x0 + x, top, z0 + z));
+            if (topBlock == null) return false;    // соседний чанк еще не сгенерирован — решит следующий проход
+            if (topBlock.Id == 0)
                 return true;
-            if (top2.BlockMaterial == EnumBlockMaterial.Leaves)
+            if (topBlock.BlockMaterial == EnumBlockMaterial.Leaves)
                 return true;
-            AssetLocation tc = top2.Code;
+            AssetLocation tc = topBlock.Code;
             if (tc == null) return false;
             // Grown game logs and any of the mod's snag blocks count as tree cover.
             if (tc.Domain == "game" && tc.Path.StartsWith("log-grown-", System.StringComparison.Ordinal)) return true;
