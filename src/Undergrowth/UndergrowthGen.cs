@@ -174,7 +174,7 @@ public class UndergrowthGen : ModSystem
         h = (h ^ (int)((uint)h >> 16)) * 0x7FEB352D;
         h = (h ^ (int)((uint)h >> 15)) * unchecked((int)0x846CA68B);
         // Keeps the low 24 bits and divides by 2^24, giving a value in [0, 1).
-        return (float)(((uint)(h ^ (int)((uint)h >> 16))) & 0xFFFFFF) / 16777216f;
+        return ((uint)(h ^ (int)((uint)h >> 16)) & 0xFFFFFF) / 16777216f;
     }
 
     /// <summary>
@@ -267,8 +267,8 @@ public class UndergrowthGen : ModSystem
                 }
                 for (int dy = 0; dy >= -1; dy--)
                 {
-                    Block above = ba.GetBlock(pos.Set(x0 + nx, y + dy, z0 + nz), BlockLayersAccess.Fluid);
-                    if (above.IsLiquid() && above.LiquidCode == "water")
+                    Block fluid = ba.GetBlock(pos.Set(x0 + nx, y + dy, z0 + nz), BlockLayersAccess.Fluid);
+                    if (fluid.IsLiquid() && fluid.LiquidCode == "water")
                     {
                         return true;
                     }
@@ -418,12 +418,12 @@ public class UndergrowthGen : ModSystem
                 }
                 if (reedChance > 0f)
                 {
-                    float nSoil = Noise(wx, wz, 11f, 401);
-                    float chance = Smooth(0.6f, 0.72f, nSoil) * 0.75f * reedChance;
+                    float nReed = Noise(wx, wz, 11f, 401);
+                    float chance = Smooth(0.6f, 0.72f, nReed) * 0.75f * reedChance;
                     // Reeds need nearby water and two free blocks above the soil.
                     if (roll < chance && Shore(x, z, x0, z0, y) && Spot(ba, wx, y, wz, true))
                     {
-                        ba.SetBlock(reed[Size(nSoil, 0.6f, 0.75f)], up.Set(wx, y + 1, wz));
+                        ba.SetBlock(reed[Size(nReed, 0.6f, 0.75f)], up.Set(wx, y + 1, wz));
                         continue;
                     }
                 }
@@ -648,17 +648,17 @@ public class UndergrowthGen : ModSystem
             return true;
         }
         // Верхний блок колонки и глубина.
-        int top2 = y + 1, depth = 1;
-        // Counts liquid blocks upward, up to 8; top2 ends on the top liquid block.
-        while (depth < 8 && ba.GetBlock(pos.Set(wx, top2 + 1, wz), BlockLayersAccess.Fluid).IsLiquid())
+        int waterTop = y + 1, depth = 1;
+        // Counts liquid blocks upward, up to 8; waterTop ends on the top liquid block.
+        while (depth < 8 && ba.GetBlock(pos.Set(wx, waterTop + 1, wz), BlockLayersAccess.Fluid).IsLiquid())
         {
-            top2++;
+            waterTop++;
             depth++;
         }
         // Nothing is placed unless the block above the water surface is air with no fluid.
-        bool nonePickable = ba.GetBlock(up.Set(wx, top2 + 1, wz)).Id == 0 &&
+        bool airAbove = ba.GetBlock(up.Set(wx, waterTop + 1, wz)).Id == 0 &&
             !ba.GetBlock(up, BlockLayersAccess.Fluid).IsLiquid();
-        if (!nonePickable)
+        if (!airAbove)
         {
             return true;                     // над водой занято — ничего не ставим
         }
@@ -675,7 +675,7 @@ public class UndergrowthGen : ModSystem
                     break;          // за краем чанка — без берега
                 }
                 // A neighbour counts as shore when its terrain reaches the water surface height.
-                if (terrain[nz * 32 + nx] >= top2)
+                if (terrain[nz * 32 + nx] >= waterTop)
                 {
                     shore = true;
                     break;
@@ -696,7 +696,7 @@ public class UndergrowthGen : ModSystem
                 int id = depth <= 1 ? (sedge ? sedge1 : arrow1) : (sedge ? sedge2 : arrow2);
                 if (id != 0)
                 {
-                    ba.SetBlock(id, up.Set(wx, top2 + 1, wz));
+                    ba.SetBlock(id, up.Set(wx, waterTop + 1, wz));
                     // Marks the column as occupied, so neighbouring scum treats it as connected.
                     openWater[z * 32 + x] = false;
                     return true;
@@ -706,7 +706,7 @@ public class UndergrowthGen : ModSystem
         // Редкая коряга (одна на чанк) и плавающие ветки.
         if (driftPlaced == 0 && depth >= 1 && depth <= 3 && roll < 0.003f * (0.5f + forest) * water && driftwood != 0)
         {
-            ba.SetBlock(driftwood, up.Set(wx, top2 + 1, wz));
+            ba.SetBlock(driftwood, up.Set(wx, waterTop + 1, wz));
             driftPlaced++;
             openWater[z * 32 + x] = false;
             return true;
@@ -715,7 +715,7 @@ public class UndergrowthGen : ModSystem
         // leave openWater set.
         if (roll > 1f - 0.005f * (0.5f + forest) * water && sticks != 0)
         {
-            ba.SetBlock(sticks, up.Set(wx, top2 + 1, wz));
+            ba.SetBlock(sticks, up.Set(wx, waterTop + 1, wz));
             return true;
         }
         if (water <= 0f)
@@ -730,7 +730,7 @@ public class UndergrowthGen : ModSystem
             tinaK[z * 32 + x] = (sbyte)kind;
             // Stores the height one block above the water surface, where TinaPass places the
             // block.
-            tinaY[z * 32 + x] = (short)(top2 + 1);
+            tinaY[z * 32 + x] = (short)(waterTop + 1);
         }
         return true;
     }
@@ -762,7 +762,7 @@ public class UndergrowthGen : ModSystem
                     for (int y = p0.Y + 3; y > p0.Y - 5; y--)
                     {
                         // Row 2, lodged grass, needs only one free block; the other rows need two.
-                        if (ids[row] != 0 && Spot(acc, wx, y, wz, !(row == 2)))
+                        if (ids[row] != 0 && Spot(acc, wx, y, wz, row != 2))
                         {
                             acc.SetBlock(ids[row], up.Set(wx, y + 1, wz));
                             // The live accessor is used here, so each change is marked dirty for
