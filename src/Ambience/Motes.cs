@@ -128,7 +128,7 @@ namespace TalleDex.Ambience
             IShaderProgram prog = shader.Prog;
             prog.Use();
             Common.SetFrame(prog, capi, sky, map, 0);
-            prog.Uniform("wind", (float)(sky.WindX * 2.5), 0f, (float)(sky.WindZ * 2.5));
+            prog.Uniform("wind", sky.WindX * 2.5f, 0f, sky.WindZ * 2.5f);
             capi.Render.GlDisableCullFace();
             capi.Render.GlToggleBlend(true, EnumBlendMode.Standard);
             // Depth writes stay off for both passes so the translucent quads do not hide each
