@@ -334,7 +334,7 @@ namespace TalleDex.Forest
             }
             // The column is marked even when Decorate returned early for thin forest or hot
             // climate.
-            GenMark.Set(mc, "talledex-gen-forest");
+            GenMark.Set(mc, GenMark.Forest);
         }
 
         /// <summary>Тот же лес по уже готовой колонке живого мира.</summary>
@@ -352,7 +352,7 @@ namespace TalleDex.Forest
                 try { Decorate(mc, cx, cz); }
                 finally { ba = null; oldMode = false; curRainH = null; }
             }
-            GenMark.Set(mc, "talledex-gen-forest");
+            GenMark.Set(mc, GenMark.Forest);
         }
 
         /// <summary>

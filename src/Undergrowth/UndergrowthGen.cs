@@ -308,7 +308,7 @@ public class UndergrowthGen : ModSystem
             }
         }
         // Marked after the lock is released; a chunk is marked even when Decorate returned early.
-        GenMark.Set(map, "talledex-gen-under");
+        GenMark.Set(map, GenMark.Under);
     }
 
     // Дозалив: те же заросли по уже готовой колонке.
@@ -332,7 +332,7 @@ public class UndergrowthGen : ModSystem
                 oldMode = false;
             }
         }
-        GenMark.Set(mc, "talledex-gen-under");
+        GenMark.Set(mc, GenMark.Under);
     }
 
     void Decorate(IMapChunk mc, int cx, int cz)
