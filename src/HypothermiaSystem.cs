@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Datastructures;
 using Vintagestory.API.Server;
 
 namespace TalleDex
@@ -176,7 +175,7 @@ namespace TalleDex
         {
             states.TryGetValue(p.PlayerUID, out var s);
 
-            var tree = ((TreeAttribute)e.WatchedAttributes).GetTreeAttribute("bodyTemp");
+            var tree = e.WatchedAttributes.GetTreeAttribute("bodyTemp");
             // Dead players, players without a bodyTemp tree, and creative or spectator players are
             // not tracked; any state they already have is cleared.
             bool away = !e.Alive || tree == null || p.WorldData.CurrentGameMode is EnumGameMode.Creative or EnumGameMode.Spectator;
@@ -208,7 +207,7 @@ namespace TalleDex
             {
                 // The companion add-on keeps KoLeft above zero during its knockout. Until it
                 // drops, effects stay at full and nothing else in the update runs.
-                if (((TreeAttribute)e.WatchedAttributes).GetFloat(KoLeft, 0f) > 0f)
+                if (e.WatchedAttributes.GetFloat(KoLeft, 0f) > 0f)
                 {
                     SetFx(e, s, "drowsy", 1f);
                     SetFx(e, s, "nod", 1f);
@@ -342,7 +341,7 @@ namespace TalleDex
         {
             // A zero or negative value removes the key. An unchanged value (within 0.0001) returns
             // early, so the tree is not marked dirty again.
-            var fx = ((TreeAttribute)e.WatchedAttributes).GetOrAddTreeAttribute(FxTree);
+            var fx = e.WatchedAttributes.GetOrAddTreeAttribute(FxTree);
             if (v <= 0f)
             {
                 if (!fx.HasAttribute(k)) return;
@@ -352,7 +351,7 @@ namespace TalleDex
             {
                 if (fx.HasAttribute(k) && Math.Abs(fx.GetFloat(k) - v) < 0.0001f) return;
                 fx.SetFloat(k, v);
-                ((TreeAttribute)e.Attributes).SetBool(FxMine, true);
+                e.Attributes.SetBool(FxMine, true);
             }
             e.WatchedAttributes.MarkPathDirty(FxTree);
         }
@@ -362,8 +361,8 @@ namespace TalleDex
             e.Stats?.Remove("walkspeed", Stat);
             // The walk-speed modifier is always removed. The shared effect keys are removed only
             // if this system marked that it set them.
-            if (!((TreeAttribute)e.Attributes).GetBool(FxMine)) return;
-            ((TreeAttribute)e.Attributes).RemoveAttribute(FxMine);
+            if (!e.Attributes.GetBool(FxMine)) return;
+            e.Attributes.RemoveAttribute(FxMine);
             SetFx(e, null, "drowsy", 0f);
             SetFx(e, null, "nod", 0f);
         }
