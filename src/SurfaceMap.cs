@@ -75,7 +75,7 @@ namespace TalleDex {
         /// <summary>
         /// Zero means an id not classified yet, which is why the fluid classes start at 1.
         /// </summary>
-        private sbyte[] saltById;
+        private sbyte[] fluidClassById;
 
         /// <summary>
         /// Timing counters used only by Stats.
@@ -143,8 +143,8 @@ namespace TalleDex {
             // the pass.
             for (int i = 0; i < 8 && buildRow < N; i++) BuildRow(buildRow++, cam);
             if (buildRow >= N) { Finish(); rounds++; }
-            long dt2 = Stopwatch.GetTimestamp() - t1; stepTicks += dt2; steps++;
-            if (dt2 > stepMax) stepMax = dt2;
+            long elapsed = Stopwatch.GetTimestamp() - t1; stepTicks += elapsed; steps++;
+            if (elapsed > stepMax) stepMax = elapsed;
         }
 
         public string Stats() {
@@ -159,7 +159,7 @@ namespace TalleDex {
         /// <summary>Завершает пересборку: готовая карта уходит в текстуру, списки и счётчики — наружу,
         /// обоймы меняются местами.</summary>
         private void Finish() {
-            System.Array.Copy(back, front, front.Length);
+            Array.Copy(back, front, front.Length);
             OriginX = buildX; OriginZ = buildZ;
             // Back to idle; the 2 s idle window counts from here.
             buildRow = -1; sinceBuild = 0;
@@ -185,14 +185,14 @@ namespace TalleDex {
                 if (h <= 0) { back[z * N + x] = 0; continue; }
                 // верх: жидкость — по уровню (не выше 7/8), блок — по его коробке, пусто — целый блок
                 pos.Set(wx, h, wz);
-                byte kind = SurfaceMap.KindSolid;
+                byte kind = KindSolid;
                 float yTop;
                 Block lb = acc.GetBlock(pos, BlockLayersAccess.Fluid);
                 if (lb != null && lb.IsLiquid()) {
                     int fc = FluidClass(lb);
                     bool hot = fc == FluidLava;
                     if (fc == FluidSalt) { seaNext++; seaSx += wx + 0.5; seaSz += wz + 0.5; }
-                    kind = hot ? SurfaceMap.KindHot : SurfaceMap.KindWater;
+                    kind = hot ? KindHot : KindWater;
                     int lvl = lb.LiquidLevel;
                     // Liquid top follows its level in eighths capped at 7: level 3 gives h +
                     // 0.375, and level 0 is taken as 0.875.
@@ -204,7 +204,7 @@ namespace TalleDex {
                     yTop = h + (b != null && b.Id != 0 ? b.TopMiddlePos.Y : 1);
                     if (b != null && b.Id != 0) kind = KindOf(b);
                 }
-                if (kind == SurfaceMap.KindSnow) snowNext++;
+                if (kind == KindSnow) snowNext++;
                 // Height is kept in eighths of a block and clamped to 1..65535 so it fits 16 bits
                 // and a built cell is never 0; e.g. yTop 63.875 gives 511.
                 int y8 = Math.Min(Math.Max((int)Math.Round(yTop * 8), 1), 65535);
@@ -217,10 +217,10 @@ namespace TalleDex {
                 var d2 = dx * dx + dz * dz;
                 // 576 is 24 squared; water only on cells with both coordinates even, one in four,
                 // until MaxWater is reached, while hot cells are all taken up to MaxHot.
-                if (kind == SurfaceMap.KindWater && d2 < 576 && (wx & 1) == 0 && (wz & 1) == 0
+                if (kind == KindWater && d2 < 576 && (wx & 1) == 0 && (wz & 1) == 0
                         && waterNext.Count < MaxWater) {
                     waterNext.Add(Take(waterPool[pool], waterNext.Count, wx + 0.5, yTop, wz + 0.5));
-                } else if (kind == SurfaceMap.KindHot && d2 < 576 && hotNext.Count < MaxHot) {
+                } else if (kind == KindHot && d2 < 576 && hotNext.Count < MaxHot) {
                     hotNext.Add(Take(hotPool[pool], hotNext.Count, wx + 0.5, yTop, wz + 0.5));
                 }
             }
@@ -230,21 +230,21 @@ namespace TalleDex {
         private int FluidClass(Block fluid) {
             int id = fluid.Id;
             // The cache grows to at least the current block count, keeping classes already found.
-            if (saltById == null || id >= saltById.Length) {
+            if (fluidClassById == null || id >= fluidClassById.Length) {
                 sbyte[] next = new sbyte[Math.Max(id + 1, capi.World.Blocks.Count)];
-                if (saltById != null) Array.Copy(saltById, next, saltById.Length);
-                saltById = next;
+                if (fluidClassById != null) Array.Copy(fluidClassById, next, fluidClassById.Length);
+                fluidClassById = next;
             }
-            if (saltById[id] == 0) {
+            if (fluidClassById[id] == 0) {
                 string path = fluid.Code?.Path;
                 // Classified by code path prefix: lava, saltwater, or anything else including a
                 // missing code.
-                saltById[id] = path == null ? FluidOther
+                fluidClassById[id] = path == null ? FluidOther
                     : path.StartsWith("lava", StringComparison.Ordinal) ? FluidLava
                     : path.StartsWith("saltwater", StringComparison.Ordinal) ? FluidSalt
                     : FluidOther;
             }
-            return saltById[id];
+            return fluidClassById[id];
         }
 
         /// <summary>Определяет вид поверхности блока: листва, снег, лёд или жар.</summary>
@@ -254,23 +254,23 @@ namespace TalleDex {
                 byte[] next = new byte[Math.Max(id + 1, capi.World.Blocks.Count)];
                 // New slots are set to 255 before old entries are copied over, so only new ids
                 // count as unclassified.
-                for (int i = 0; i < next.Length; i++) next[i] = 255;
+                for (int i = 0; i < next.Length; i++) next[i] = Unknown;
                 if (kindById != null) Array.Copy(kindById, next, kindById.Length);
                 kindById = next;
             }
             byte k = kindById[id];
-            if (k != 255) return k;
+            if (k != Unknown) return k;
             var mat = b.BlockMaterial;
-            k = SurfaceMap.KindSolid;
+            k = KindSolid;
             if (mat == EnumBlockMaterial.Leaves || (mat == EnumBlockMaterial.Plant
                     && b.Code != null && b.Code.Path.Contains("leaves"))) {
-                k = SurfaceMap.KindLeaves;
+                k = KindLeaves;
             } else if (mat == EnumBlockMaterial.Snow) {
-                k = SurfaceMap.KindSnow;
+                k = KindSnow;
             } else if (mat == EnumBlockMaterial.Ice) {
-                k = SurfaceMap.KindIce;
+                k = KindIce;
             } else if (mat == EnumBlockMaterial.Lava || (b.LightHsv[2] >= 8 && IsFire(b.Code?.Path))) {
-                k = SurfaceMap.KindHot;
+                k = KindHot;
             }
             kindById[id] = k;
             return k;
