@@ -193,10 +193,8 @@ public class WeatherTicker : IRenderer
         bool on = WeatherMod.Config.On;
         // Vanilla rain is replaced only while the mod is on and the rain shader reports Ok;
         // otherwise vanilla rain stays. Snow follows the same rule below.
-        bool liquidReplaced = on && rain.Shader.Ok;
-        VanillaPatches.ReplaceRain = liquidReplaced;
-        bool solidReplaced = on && snow.Shader.Ok;
-        VanillaPatches.ReplaceSnow = solidReplaced;
+        VanillaPatches.ReplaceRain = on && rain.Shader.Ok;
+        VanillaPatches.ReplaceSnow = on && snow.Shader.Ok;
         if (!on) return;                            // weather off: leave vanilla weather completely alone
         var player = capi.World.Player;
         if (player?.Entity == null) return;
