@@ -41,11 +41,11 @@ namespace TalleDex
             {
                 api.Logger.Warning("[talledex] {0} не прочитался ({1}) — по умолчанию", file, ex.Message);
                 Unread.Add(file);
-                return Activator.CreateInstance<T>();
+                return new T();
             }
             // An absent file yields a fresh default instance. Saving right away writes the file
             // under the new name.
-            cfg ??= Activator.CreateInstance<T>();
+            cfg ??= new T();
             Save(api, cfg, file);
             return cfg;
         }
