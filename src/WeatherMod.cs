@@ -103,8 +103,8 @@ public class WeatherMod : ModSystem
         Air = new AirRenderer(api, Sky, Map, Wet);
         Drip = new DripRenderer(api, Sky, Map);
         Smoke = new SmokeLook(api);
-        api.Input.RegisterHotKey("lhwildsettings", "Дикая природа: настройки", GlKeys.Keypad5, HotkeyType.CharacterControls, false, true, false);
-        api.Input.SetHotKeyHandler("lhwildsettings", _ => ToggleSettings());
+        api.Input.RegisterHotKey(SettingsDialog.HotkeyCode, "Дикая природа: настройки", GlKeys.Keypad5, HotkeyType.CharacterControls, false, true, false);
+        api.Input.SetHotKeyHandler(SettingsDialog.HotkeyCode, _ => ToggleSettings());
         Far = new FarRainRenderer(api, Sky, Map);
         SkyR = new SkyRenderer(api, Sky, Map, Wet, Far);
         Air.Heat = new HeatLightning(api, Sky, Far);
