@@ -46,7 +46,7 @@ namespace TalleDex.Render
         /// <summary>
         /// Starts null; any code that sets it owns the loaded sound.
         /// </summary>
-        public Vintagestory.API.Client.ILoadedSound Loop = null;
+        public ILoadedSound Loop = null;
         public float LoopVol;
         public float NextCall = 2f;
         public readonly Vec3f SoundPos = new Vec3f();

@@ -121,10 +121,10 @@ namespace TalleDex.Render
                 // below uses.
                 Advance(f, now);
                 // Too far from the camera: the flock is dropped.
-                double dxx = f.RX - sky.Cam.X, dzz = f.RZ - sky.Cam.Z;
+                double dx = f.RX - sky.Cam.X, dz = f.RZ - sky.Cam.Z;
                 // Far makes Forget set only a 15-second skip, so the flock can be planned again if
                 // the camera returns while its slot is still live.
-                if (dxx * dxx + dzz * dzz > ForgetDistance * ForgetDistance) { f.Done = true; f.Far = true; }
+                if (dx * dx + dz * dz > ForgetDistance * ForgetDistance) { f.Done = true; f.Far = true; }
                 // grows into view even as it arrives, so it does not appear out of nowhere
                 f.Appear = Math.Min(1, f.Appear + dt / 4f);
                 voices.Update(f, dt);
@@ -233,9 +233,9 @@ namespace TalleDex.Render
         public double Ground(double x, double z)
         {
             // Starting from sea level makes it the floor of the result.
-            double sea = capi.World.SeaLevel;
+            double ground = capi.World.SeaLevel;
             var ba = capi.World.BlockAccessor;
-            int no = 0;
+            int loaded = 0;
             for (int k = 0; k < 4; k++)
             {
                 // Bit 0 of k picks the x side and bit 1 the z side, so k = 0..3 visits (-12,-12),
@@ -244,12 +244,12 @@ namespace TalleDex.Render
                 int y = ba.GetRainMapHeightAt((int)Math.Floor(x + ox), (int)Math.Floor(z + oz));
                 // A rain map height of zero or less is treated as an unloaded column.
                 if (y <= 0) continue;
-                sea = Math.Max(sea, y);
-                no++;
+                ground = Math.Max(ground, y);
+                loaded++;
             }
             // Example: with sea level 110 and two loaded corners at 58 and 61, the result is 110.
             // With all four corners unloaded it is NaN.
-            return no == 0 ? double.NaN : sea;
+            return loaded == 0 ? double.NaN : ground;
         }
 
         // Creation of a flock: its height above its own ground, its placement and its size, all of which are derived from
@@ -302,11 +302,11 @@ namespace TalleDex.Render
                     f.X = ox - f.DirX * back; f.Z = oz - f.DirZ * back;
                     f.Y = g + 60 + r.NextDouble() * 30;
                     f.Count = 9 + r.Next(18);
-                    float vv = 13f + (float)r.NextDouble() * 3;
-                    f.VX = f.DirX * vv; f.VZ = f.DirZ * vv;
+                    float speed = 13f + (float)r.NextDouble() * 3;
+                    f.VX = f.DirX * speed; f.VZ = f.DirZ * speed;
                     // Life is the time to fly twice the back distance. For example, back 320 at 14
                     // blocks/s gives about 45.7 s, ending 320 blocks past the point.
-                    f.Life = back * 2 / vv;
+                    f.Life = back * 2 / speed;
                     f.Radius = 1f;
                     break;
                 }
@@ -314,8 +314,8 @@ namespace TalleDex.Render
                 {
                     // Gulls scatter up to 20 blocks from the point, and the ground is measured
                     // where they actually start.
-                    double a = r.NextDouble() * Math.PI * 2, dd = r.NextDouble() * 20;
-                    f.X = ox + Math.Cos(a) * dd; f.Z = oz + Math.Sin(a) * dd;
+                    double a = r.NextDouble() * Math.PI * 2, dist = r.NextDouble() * 20;
+                    f.X = ox + Math.Cos(a) * dist; f.Z = oz + Math.Sin(a) * dist;
                     double g = Ground(f.X, f.Z);
                     if (double.IsNaN(g)) return null;
                     f.Y = g + 12 + r.NextDouble() * 12;
@@ -359,7 +359,7 @@ namespace TalleDex.Render
         void PlanKind(BirdKind k, double now, EnumSeason season)
         {
             var plan = Plans[(int)k];
-            float y = sky.SunY;
+            float sunY = sky.SunY;
             // True only after hour 12 of the day.
             bool day = sky.HourOfDay > 12;
             bool winter = season == EnumSeason.Winter;
@@ -367,21 +367,21 @@ namespace TalleDex.Render
             {
                 case BirdKind.Starlings:
                     // Only on warm evenings with a low sun, and never in winter.
-                    if (winter || !day || y < -0.04f || y > 0.22f || sky.Temperature < 2) return;
+                    if (winter || !day || sunY < -0.04f || sunY > 0.22f || sky.Temperature < 2) return;
                     break;
                 case BirdKind.Crows:
-                    if (y < -0.03f) return;
+                    if (sunY < -0.03f) return;
                     break;
                 case BirdKind.Geese:
                     // && binds before ||, so geese need spring or fall and also a sun height of at
                     // least 0.05.
-                    if (season != EnumSeason.Spring && season != EnumSeason.Fall || y < 0.05f) return;
+                    if (season != EnumSeason.Spring && season != EnumSeason.Fall || sunY < 0.05f) return;
                     break;
                 case BirdKind.Hawk:
-                    if (winter || y < 0.45f || sky.Rain > 0.05f) return;
+                    if (winter || sunY < 0.45f || sky.Rain > 0.05f) return;
                     break;
                 case BirdKind.Gulls:
-                    if (y < 0.05f || sky.Temperature < -5 || sky.Rain > 0.1f) return;
+                    if (sunY < 0.05f || sky.Temperature < -5 || sky.Rain > 0.1f) return;
                     break;
             }
 
@@ -414,36 +414,36 @@ namespace TalleDex.Render
                         // The flock's spot inside its cell comes from two hash fractions, offset
                         // by 0.1 cell. With U = 0.5 this gives (dx + 0.1 + 0.4) * 320, the centre
                         // of the cell.
-                        double x = (dx + Tick + 0.8 * U(h, 2)) * Cell;
-                        double z = (dz + Tick + 0.8 * U(h, 3)) * Cell;
+                        double x = (dx + 0.1 + 0.8 * U(h, 2)) * Cell;
+                        double z = (dz + 0.1 + 0.8 * U(h, 3)) * Cell;
                         double adx = x - sky.Cam.X, adz = z - sky.Cam.Z;
                         // The per-kind reach, not the ring alone, limits which cells' flocks are
                         // taken.
                         if (adx * adx + adz * adz > plan.Near * plan.Near) continue;
 
                         // Away from a low afternoon sun, a crow slot comes up less than half the time.
-                        if (k == BirdKind.Crows && (!day || y >= 0.3f) && U(h, 4) > 0.45) continue;
+                        if (k == BirdKind.Crows && (!day || sunY >= 0.3f) && U(h, 4) > 0.45) continue;
                         // Starlings sit out some days in each cell.
                         if (k == BirdKind.Starlings && U(Hash(k, dx, dz, sday), 5) > 0.7) continue;
                         // Gulls only over salt water.
                         if (k == BirdKind.Gulls && !Sea(x, z)) { skip[key] = now + 20; continue; }
                         // No loaded ground under the flock yet.
-                        var b = Make(k, false, new Random((int)(h >> 32) ^ (int)h), x, z, born);
+                        var f = Make(k, false, new Random((int)(h >> 32) ^ (int)h), x, z, born);
                         // Retried after 10 s, once more chunks may be loaded.
-                        if (b == null) { skip[key] = now + 10; continue; }
+                        if (f == null) { skip[key] = now + 10; continue; }
                         // The key ties the flock to its slot for Live and Forget.
-                        b.Key = key;
+                        f.Key = key;
 
                         // Fast-forwards from born to now in the same fixed ticks. A flock that
                         // already finished in that time is skipped for a whole Span.
-                        Advance(b, now);
-                        double fx = b.X - sky.Cam.X, fz = b.Z - sky.Cam.Z;
-                        if (b.Done || fx * fx + fz * fz > ForgetDistance * ForgetDistance) { skip[key] = now + (b.Done ? plan.Span : 15); continue; }
+                        Advance(f, now);
+                        double fx = f.X - sky.Cam.X, fz = f.Z - sky.Cam.Z;
+                        if (f.Done || fx * fx + fz * fz > ForgetDistance * ForgetDistance) { skip[key] = now + (f.Done ? plan.Span : 15); continue; }
                         // Only a flock born within the last second shows at full strength at once.
                         // Any older one fades in through Update, so a flock planned mid-life does
                         // not pop in.
-                        b.Appear = now - born < 1 ? 1 : 0;
-                        list.Add(b);
+                        f.Appear = now - born < 1 ? 1 : 0;
+                        list.Add(f);
                     }
         }
 
@@ -477,7 +477,7 @@ namespace TalleDex.Render
                 int px = (int)Math.Floor(x + ox), pz = (int)Math.Floor(z + oz);
                 int y = ba.GetRainMapHeightAt(px, pz);
                 if (y <= 0) continue;
-                var b = ba.GetBlock(tmp.Set(px, y, pz), 2); // fluid layer
+                var b = ba.GetBlock(tmp.Set(px, y, pz), BlockLayersAccess.Fluid);
                 if (b?.Code != null && b.Code.Path.StartsWith("saltwater", StringComparison.Ordinal)) n++;
             }
             return n >= 7;

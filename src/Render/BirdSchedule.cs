@@ -32,7 +32,7 @@ namespace TalleDex.Render
             z = (z ^ (z >> 27)) * 10723151780598845931UL;
             return z ^ (z >> 31);
         }
-        public static double U(ulong h, int i) { return (Mix((ulong)(h + (ulong)(i + 1) * 15111065706836454659UL)) >> 11) / 9007199254740992D; }
+        public static double U(ulong h, int i) { return (Mix(h + (ulong)(i + 1) * 15111065706836454659UL) >> 11) / 9007199254740992D; }
 
         public static long Key(int kind, int cx, int cz, long e)
         { return ((long)kind << 60) ^ ((long)(cx & 0xFFFFF) << 40) ^ ((long)(cz & 0xFFFFF) << 20) ^ (e & 0xFFFFF) | 0x800000000000000L; }
@@ -50,9 +50,9 @@ namespace TalleDex.Render
             int backs = (int)Math.Ceiling(span / epoch);
             for (int back = 1; back <= backs; back++)
             {
-                var qq = Hash(seed, kind, cx, cz, e - back);
+                var prev = Hash(seed, kind, cx, cz, e - back);
                 // открытый предыдущий слот, чьё событие перекрывает born, закрывает этот
-                if (U(qq, 0) < p && (e - back) * epoch + U(qq, 1) * epoch * 0.6 + span > born) return false;
+                if (U(prev, 0) < p && (e - back) * epoch + U(prev, 1) * epoch * 0.6 + span > born) return false;
             }
             return true;
         }

@@ -118,7 +118,7 @@ namespace TalleDex.Render
         /// </summary>
         CarrionCell CellAt(int y)
         {
-            Vintagestory.API.Common.IBlockAccessor ba = capi.World.BlockAccessor;
+            IBlockAccessor ba = capi.World.BlockAccessor;
             tmp.Set(cellX, y, cellZ);
             if (ba.GetBlock(tmp, BlockLayersAccess.Fluid)?.IsLiquid() == true) return CarrionCell.Liquid;
             var b = ba.GetBlock(tmp);
@@ -134,13 +134,13 @@ namespace TalleDex.Render
         // туша достижима, если колонна над ней свободна (см. CarrionRules)
         bool CarrionReachable(double x, double y, double z)
         {
-            Vintagestory.API.Common.IBlockAccessor ba = capi.World.BlockAccessor;
+            IBlockAccessor ba = capi.World.BlockAccessor;
             cellX = (int)Math.Floor(x); cellZ = (int)Math.Floor(z);
             return CarrionRules.Reachable(ba.GetRainMapHeightAt(cellX, cellZ), y, carrionProbe);
         }
 
         // присада: верх колонны (до 4 блоков вниз); не на земле — только листва
-        bool PerchTop(Vintagestory.API.Common.IBlockAccessor ba, int x, int h, int z, bool ground, out double y)
+        bool PerchTop(IBlockAccessor ba, int x, int h, int z, bool ground, out double y)
         {
             y = 0;
             // Liquid or air ends the search. A block without collision boxes is passed over unless
@@ -171,8 +171,8 @@ namespace TalleDex.Render
         // до 12 присад вокруг (cx, cz) без повторов; успех — хотя бы 2
         private bool FindPerches(BirdFlock f, double cx, double cz, double rad, bool ground)
         {
-            Vintagestory.API.Common.IBlockAccessor ba = capi.World.BlockAccessor;
-            int n = 0, want = (int)Math.Min(12, f.Count);
+            IBlockAccessor ba = capi.World.BlockAccessor;
+            int n = 0, want = (int)Math.Min(BirdFlock.MaxPerches, f.Count);
             for (int t = 0; t < 60 && n < want; t++)
             {
                 // Ground perches start 1.5 m from the centre and others 3 m, reaching up to rad
