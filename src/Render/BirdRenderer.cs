@@ -52,7 +52,7 @@ namespace TalleDex.Render
         /// <summary>
         /// Twelve perches of four floats each, reused for every flock.
         /// </summary>
-        readonly float[] perchBuf = new float[12 * 4];
+        readonly float[] perchBuf = new float[BirdFlock.MaxPerches * 4];
 
         public readonly Shader Shader;
         public readonly BirdFlocks Flocks;
@@ -139,12 +139,12 @@ namespace TalleDex.Render
             p.Uniform("flockDir", f.DirX, 0, f.DirZ);
             p.Uniform("flockRadius", f.Radius);
 
-            float div = f.Kind == BirdKind.Starlings
+            float keep = f.Kind == BirdKind.Starlings
                 ? (cfg.Quality >= 2 ? 1f : cfg.Quality == 1 ? 0.6f : 0.35f)  // quality thins the flock, as rain is thinned
                 : 1f;
             // Example: at quality 0, 4000 shown starlings become 1400, which selects the 2500-bird
             // mesh.
-            int shown = (int)Math.Floor(f.Shown * div);
+            int shown = (int)Math.Floor(f.Shown * keep);
             p.Uniform("flockCount", (float)shown);
             // The modulo keeps the time small enough for float precision.
             p.Uniform("flockT", (float)((BirdClock.Now - f.Born) % 10000));
@@ -155,7 +155,7 @@ namespace TalleDex.Render
             bool roost = f.Kind == BirdKind.Crows;
             // Slots beyond the crow perch count, and all slots for other kinds, are zeroed so
             // values from the previous flock do not carry over.
-            for (int i = 0; i < 12; i++)
+            for (int i = 0; i < BirdFlock.MaxPerches; i++)
             {
                 bool on = roost && i < f.Perches;
                 perchBuf[i * 4 + 0] = on ? (float)(f.PX[i] - f.RX) : 0;
@@ -163,7 +163,7 @@ namespace TalleDex.Render
                 perchBuf[i * 4 + 2] = on ? (float)(f.PZ[i] - f.RZ) : 0;
                 perchBuf[i * 4 + 3] = on ? f.PB[i] : 0;
             }
-            p.Uniforms4("perch", 12, perchBuf);
+            p.Uniforms4("perch", BirdFlock.MaxPerches, perchBuf);
 
             // Flight, colour and body shape per kind: dark starlings and crows, brownish geese,
             // white gulls and a brown hawk.

@@ -98,7 +98,7 @@ namespace TalleDex.Render {
                         // Writes a fixed 12 entries of PT and PD whatever Perches is, so both
                         // arrays must hold at least 12. Each PD delay is drawn from 0–4, so the
                         // entries drop at staggered times.
-                        for (int i = 0; i < 12; i++) { f.PT[i] = 0; f.PD[i] = (float)f.Rnd.NextDouble() * 4; }
+                        for (int i = 0; i < BirdFlock.MaxPerches; i++) { f.PT[i] = 0; f.PD[i] = (float)f.Rnd.NextDouble() * 4; }
                         // A StateFor of 1e9 stops case 0 from ever searching again, so the new
                         // Life is what sends the flock away.
                         f.State = 0; f.StateAt = f.SimT; f.StateFor = 1e9;
@@ -122,7 +122,7 @@ namespace TalleDex.Render {
         /// set.
         /// </summary>
         static void LeaveNow(BirdFlock f, float dt, double age) {
-            for (int i = 0; i < 12; i++) f.PT[i] = 0f;
+            for (int i = 0; i < BirdFlock.MaxPerches; i++) f.PT[i] = 0f;
             f.Leave = Math.Min(1f, f.Leave + dt / 8f);
             float sp = 9f * f.Leave;
             f.VX = f.DirX * sp; f.VZ = f.DirZ * sp;
