@@ -44,7 +44,7 @@ namespace TalleDex.Render {
         /// <summary>
         /// NaN means "not yet snapped"; the first rendered frame sets the noise origin.
         /// </summary>
-        private double nZ = double.NaN, nX = double.NaN;
+        private double noiseZ = double.NaN, noiseX = double.NaN;
         /// <summary>
         /// NaN marks the drift as unseeded, so the first frame starts at the wind target instead of
         /// easing in from zero.
@@ -201,7 +201,7 @@ namespace TalleDex.Render {
             var cam = sky.Cam;
             // The noise origin is snapped to whole blocks whenever the camera is more than 4000
             // blocks from it.
-            if (double.IsNaN(nX) || Math.Abs(cam.X - nX) > 4000 || Math.Abs(cam.Z - nZ) > 4000) { nX = Math.Floor(cam.X); nZ = Math.Floor(cam.Z); }
+            if (double.IsNaN(noiseX) || Math.Abs(cam.X - noiseX) > 4000 || Math.Abs(cam.Z - noiseZ) > 4000) { noiseX = Math.Floor(cam.X); noiseZ = Math.Floor(cam.Z); }
 
             // Cloud base relative to the camera, in blocks.
             float deckY = (float)(wsc.CloudLevelRel * capi.World.BlockAccessor.MapSizeY + 0.5 - cam.Y);
@@ -227,7 +227,7 @@ namespace TalleDex.Render {
             p.Uniform("farMax", Math.Min(viewDist * 1f, 552f));   // half the map less one cell, so the march stays inside it
             p.Uniform("farSteps", cfg.Quality >= 2 ? 24f : 12f);
             // Noise origin is re-snapped every 4 km to keep the shader's inputs small.
-            p.Uniform("noiseCam", (float)(cam.X - nX), (float)cam.Y, (float)(cam.Z - nZ));
+            p.Uniform("noiseCam", (float)(cam.X - noiseX), (float)cam.Y, (float)(cam.Z - noiseZ));
             p.Uniform("windDrift", driftX, driftZ);
             // The rain colour mixes the fog colour and the sky light, with slightly more blue from
             // the sky light.

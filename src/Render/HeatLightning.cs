@@ -33,9 +33,8 @@ namespace TalleDex.Render {
         }
 
         public void Update(float dt) {
-            float sun = sky.SunY;
             // dark is 0 at SunY ≥ 0.05 and 1 at SunY ≤ −0.05, linear in between.
-            float dark = 1 - GameMath.Clamp((sun + 0.05f) / 0.1f, 0, 1);
+            float dark = 1 - GameMath.Clamp((sky.SunY + 0.05f) / 0.1f, 0, 1);
 
             if (pulsesLeft > 0 || pulseT > 0) {
                 if (pulseT > 0) {
@@ -90,12 +89,11 @@ namespace TalleDex.Render {
                     testRun = Test; Test = false;
                     // Quick repeats near a storm, rarer flashes without one.
                     wait = best != null ? 4 + (float)rnd.NextDouble() * 21 : 25 + (float)rnd.NextDouble() * 90;
-                    double baseA = best != null
+                    double azim = best != null
                         ? System.Math.Atan2(best.Y - camP.Z, best.X - camP.X)   // a storm's Y holds its world Z
                         : rnd.NextDouble() * System.Math.PI * 2;                 // clear-sky flash, random heading
                     // Treated as 700 blocks away, so 36/700 ≈ 0.051 is clamped up to 0.07.
                     if (best == null) bestDist = 700;
-                    double azim = baseA;
                     DirX = (float)System.Math.Cos(azim);
                     DirZ = (float)System.Math.Sin(azim);
                     // Example: a storm at 300 blocks gives 0.12, then scaled by 0.8–1.2.

@@ -592,10 +592,10 @@ public class SkyRenderer : IRenderer
         // w can still be null; the cover read below treats that as no cover.
         var w = wsc ?? (wsc = capi.ModLoader.GetModSystem<WeatherSystemClient>(true));
 
-        var ssw = capi.Render.ShaderUniforms;
+        var uniforms = capi.Render.ShaderUniforms;
         // Straight up when no sun position exists; the Clone keeps Normalize from changing the
         // shared vector.
-        var sunPos = ssw.SunPosition3D != null ? ssw.SunPosition3D.Clone() : new Vec3f(0, 1, 0);
+        var sunPos = uniforms.SunPosition3D != null ? uniforms.SunPosition3D.Clone() : new Vec3f(0, 1, 0);
         if (sunPos.Length() < 0.0001) return;
         sunPos.Normalize();
         // If reading the cloud cover fails, it stays 0.

@@ -104,8 +104,7 @@ public class SnowRenderer : IRenderer, IDisposable
         s.Uniform("fallVel", vx, vy, vz);
 
         // For example, Open 1 and snow 0.5 give 0.8, and snow at 1 or more gives the full amount.
-        float amt = sky.Open * (0.6f + 0.4f * Math.Min(1f, snow));
-        s.Uniform("amount", amt);
+        s.Uniform("amount", sky.Open * (0.6f + 0.4f * Math.Min(1f, snow)));
         // Flake size runs from 0.0416 with no snow to 0.0624 when snow is 1 or more.
         s.Uniform("flakeSize", 0.052f * (0.8f + 0.4f * Math.Min(1f, snow)));
         s.Uniform("sway", Math.Min(1f, 0.25f + sky.WindSpeed * 0.8f));

@@ -362,14 +362,14 @@ public class VaporRenderer : IRenderer, IDisposable
                 hazeAcc -= 1f;
                 // Random point within 15 blocks of the camera on each horizontal axis.
                 double x = sky.Cam.X + (R() - 0.5f) * 30f;
-                double zz = sky.Cam.Z + (R() - 0.5f) * 30f;
-                float hy = map.TopAt((int)Math.Floor(x), (int)Math.Floor(zz), out byte top);
+                double z = sky.Cam.Z + (R() - 0.5f) * 30f;
+                float hy = map.TopAt((int)Math.Floor(x), (int)Math.Floor(z), out byte top);
                 // Rejected samples still use up their share of the accumulator, so they only lower
                 // the number of puffs.
-                if (float.IsNaN(hy) || top == 1 || top == 2
-                    || top == 4 || Math.Abs(hy - sky.Cam.Y) > 12)
+                if (float.IsNaN(hy) || top == SurfaceMap.KindWater || top == SurfaceMap.KindLeaves
+                    || top == SurfaceMap.KindHot || Math.Abs(hy - sky.Cam.Y) > 12)
                     continue;
-                Spawn(Haze, x, hy + 0.05, zz,
+                Spawn(Haze, x, hy + 0.05, z,
                     sky.WindX * 0.5f, 0.12f + R() * 0.08f, sky.WindZ * 0.5f,
                     4f + R() * 2f, 0.4f + R() * 0.3f, 1.4f + R() * 0.6f, 0.07f * haze, 0.4f, 0.02f);
             }
@@ -414,11 +414,11 @@ public class VaporRenderer : IRenderer, IDisposable
         var pos = e.Pos;
         // Each entity breathes in a cycle: 2.1 s when moving faster than 4, otherwise 3.6 s, plus
         // up to 0.72 s from the id so that entities fall out of step.
-        float speed = (self ? sky.CamVel.Length() : (float)e.Pos.Motion.Length() * 60f) > 4f ? 2.1f : 3.6f;
-        speed += (id % 7) * 0.12f;
+        float period = (self ? sky.CamVel.Length() : (float)e.Pos.Motion.Length() * 60f) > 4f ? 2.1f : 3.6f;
+        period += (id % 7) * 0.12f;
         // The id offset shifts each cycle, and puffs come only in the first 0.75 s. For example,
         // id 10 on a slow cycle has a period of 3.96 s and an offset of 3.7 s.
-        double phase = (sky.Time + (id % 97) * 0.37) % speed;
+        double phase = (sky.Time + (id % 97) * 0.37) % period;
         // Removing the entry between exhales makes the next exhale start from a fraction of zero.
         if (phase > 0.75) { breathAcc.Remove(id); return; }
         float rate = self ? 13f : 9f;
@@ -510,7 +510,7 @@ public class VaporRenderer : IRenderer, IDisposable
             float alpha = p.Alpha * fade * (1f - t) * (1f - t * 0.3f);
             // Capping t below 1 keeps the kind in the integer part, so Steam at half life gives
             // 2.5.
-            float rise = p.Kind + Math.Min(t, 0.999f);
+            float kindLife = p.Kind + Math.Min(t, 0.999f);
 
             // Light values are capped at 1.5, so dividing by 1.5 fits them into a byte. The puff's
             // seed goes in the alpha channel.
@@ -525,7 +525,7 @@ public class VaporRenderer : IRenderer, IDisposable
                 fl[v * 4]     = size;
                 fl[v * 4 + 1] = p.Rot;
                 fl[v * 4 + 2] = alpha;
-                fl[v * 4 + 3] = rise;
+                fl[v * 4 + 3] = kindLife;
             }
             q++;
         }

@@ -104,8 +104,8 @@ public class WetRenderer : IRenderer, IDisposable
         // Snow colouring needs more than 20 snow cells on the map; it then scales with daylight
         // and is at least 0.3.
         float snowRender = map.SnowCells > 20 ? Math.Min(1, sky.Daylight * 1.5f + 0.3f) : 0;
-        float haze = cfg.Air ? Halo : 0;
-        bool on = cfg.On && cfg.Wet && (Wet >= 0.01f || haze >= 0.01f || snowRender >= 0.01f) && !sky.Underwater && Shader.Ok && quad != null && map.Ready;
+        float halo = cfg.Air ? Halo : 0;
+        bool on = cfg.On && cfg.Wet && (Wet >= 0.01f || halo >= 0.01f || snowRender >= 0.01f) && !sky.Underwater && Shader.Ok && quad != null && map.Ready;
         if (!on) return;
 
         Vec3d cam = sky.Cam;
@@ -115,7 +115,7 @@ public class WetRenderer : IRenderer, IDisposable
         p.Use();
         Common.SetFrame(p, capi, sky, map, 0);
         Common.SetDepth(p, capi, 1);
-        Vintagestory.API.Client.FrameBufferRef main = capi.Render.FrameBuffers[(int)EnumFrameBuffer.Primary];
+        FrameBufferRef main = capi.Render.FrameBuffers[(int)EnumFrameBuffer.Primary];
         p.BindTexture2D("sceneTex", main.ColorTextureIds[0], 2);
 
         // X and Z are wrapped into the range 0 to 4096 to keep the noise coordinates small; X =
@@ -125,10 +125,9 @@ public class WetRenderer : IRenderer, IDisposable
         p.Uniform("wetness", Wet * sky.Open);
         p.Uniform("puddles", Puddles);
         p.Uniform("rainNow", Math.Min(1f, sky.Rain));
-        float hazeAmt = 0f;
-        p.Uniform("hazeAmt", hazeAmt);
+        p.Uniform("hazeAmt", 0f);
         p.Uniform("hazeColor", fog.X * 0.75f + sl.X * 0.25f, fog.Y * 0.75f + sl.Y * 0.25f, fog.Z * 0.75f + sl.Z * 0.25f);
-        p.Uniform("halo", haze);
+        p.Uniform("halo", halo);
         p.Uniform("haloTaps", cfg.Quality >= 2 ? 28f : 12f);
         p.Uniform("snowFx", snowRender);
         float rainCloud = 0;
